@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
+using System.Web.Script.Serialization;
+using Dawn.Gooey;
+using Dawn.Models;
+
+namespace Dawn {
+    public class DawnConfig {
+        private Dictionary<string, dynamic> _json;
+
+        public int Gestalt { get; private set; }
+        public Flags Flags { get; private set; }
+        public string WorkingDirectory { get; private set; }
+        public bool Initialised { get; private set; }
+        public DawnController.Action Action { get; set; }
+
+        public long RequiredDiskSpace {
+            get { return TotalInstallSize + TotalDownloadSize + 1 * 1024 * 1024 * 1024; }
+        }
+
+        public long TotalDownloadSize {
+            get { return Downloadables.Select(package => package.FileSize).Sum(); }
+        }
+
+        public long TotalInstallSize {
+            get { return Packages.Select(p => p.Value).Select(package => package.InstalledSize).Sum(); }
+        }
+
+        public Video TeaserVideo { get; private set; }
+        public Dictionary<string, Package> Packages { get; private set; }
+        public Dictionary<string, Redistributable> Redistributables { get; private set; }
+
+        public List<Downloadable> Downloadables {
+            get {
+                var downloads = new List<Downloadable>();
+                downloads.Add(TeaserVideo);
+                downloads.AddRange(Redistributables.Values.ToList());
+                downloads.AddRange(Packages.Values.ToList());
+                return downloads;
+            }
+        }
+
+        public DawnConfig(Flags flags, DawnController.Action action) {
+            Flags = flags;
+            Initialised = Initialise();
+            Action = action;
+        }
+
+        private bool Initialise() {
+            CreateWorkingDirectory();
+            Assets.ExtractFonts(WorkingDirectory);
+            return LoadConfig();
+        }
+
+        public void Teardown() {
+            Lumberjack.Log(Lumberjack.Severity.Debug, "Removing temp directory.");
+            try {
+                Directory.Delete(WorkingDirectory, true);
+            }
+            catch (Exception) {
+                Lumberjack.Log(Lumberjack.Severity.Warning, "Couldn't remove temp directory.");
+            }
+        }
+
+        private void CreateWorkingDirectory() {
+            var path = Path.Combine(Path.GetTempPath(), "VelviVo-" + Guid.NewGuid());
+
+            var sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            var accessControl = new FileSystemAccessRule(sid, FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
+                AccessControlType.Allow);
+
+            var security = new DirectorySecurity();
+            security.SetAccessRuleProtection(true, false);
+            security.AddAccessRule(accessControl);
+            security.SetOwner(sid);
+            security.SetGroup(sid);
+
+            Directory.CreateDirectory(path, security);
+            Lumberjack.Log(Lumberjack.Severity.Debug, "Created secure temp directory at '{0}'.", path);
+            WorkingDirectory = path;
+        }
+
+        public void GrantWorkingDirectoryAccess(IdentityReference sid) {
+            var accessControl = new FileSystemAccessRule(sid, FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
+                AccessControlType.Allow);
+
+            var directoryInfo = new DirectorySecurity(WorkingDirectory, AccessControlSections.All);
+            directoryInfo.AddAccessRule(accessControl);
+
+            Directory.SetAccessControl(WorkingDirectory, directoryInfo);
+        }
+
+        private bool LoadConfig() {
+            var client = new WebClient {Encoding = Encoding.UTF8};
+
+            try {
+                var configUrl =
+                    new Uri("https://installer-config.example/bootstrap_installer_config")
+                        .AddQueryParameter("channel_name", Flags.ReleaseChannel)
+                        .AddAccessToken();
+                var json = client.DownloadString(configUrl);
+                _json = new JavaScriptSerializer().Deserialize<Dictionary<string, dynamic>>(json);
+            }
+            catch (Exception) {
+                return false;
+            }
+
+            if (_json["gestalt_version"] != null && _json["gestalt_version"] is string) {
+                try {
+                    Gestalt = int.Parse(_json["gestalt_version"]);
+                }
+                catch (Exception) {
+                    return false;
+                }
+            }
+            else
+                return false;
+
+            if (_json["applications"] != null) {
+                try {
+                    Packages = new Dictionary<string, Package>();
+                    foreach (var object_json in _json["applications"]) {
+                        var json = (Dictionary<string, object>) object_json;
+                        var package = new Package(WorkingDirectory, json);
+                        Packages[package.CanonicalName] = package;
+                    }
+                }
+                catch (Exception) {
+                    Packages = null;
+                }
+            }
+
+            if (_json["redistributables"] != null) {
+                try {
+                    Redistributables = new Dictionary<string, Redistributable>();
+                    foreach (var redistJson in _json["redistributables"]) {
+                        var json = (Dictionary<string, object>) redistJson;
+                        var redist = new Redistributable(WorkingDirectory, json);
+                        Redistributables[redist.CanonicalName] = redist;
+                    }
+                }
+                catch (Exception) {
+                    Redistributables = null;
+                }
+            }
+
+            if (_json["video"] != null) {
+                try {
+                    TeaserVideo = new Video(WorkingDirectory, _json["video"]);
+                }
+                catch (Exception) {
+                    TeaserVideo = null;
+                }
+            }
+
+            return true;
+        }
+    }
+}
