@@ -29,7 +29,7 @@ namespace Dawn
     {
         private const long AnalyticsAppId = 0L;
         private const string AnalyticsAccessToken = "YOUR_APP_ID|YOUR_CLIENT_TOKEN";
-        private const string AnalyticsEndpoint = "https://graph.facebook.com/logging_client_events";
+        private static readonly string AnalyticsEndpoint = Environment.GetEnvironmentVariable("VELVIVO_ANALYTICS_URL") ?? "https://graph.facebook.com/logging_client_events";
 
         /// <summary>
         /// Read by waterfall step extras for the release channel and unattended mode, and null
@@ -127,15 +127,18 @@ namespace Dawn
 
                 // If this throws, the catch keeps any entry already added, so the account name can
                 // still be replaced.
-                String friendlyName = UserPrincipal.Current.DisplayName;
+                String friendlyName = DisplayName();
                 if (friendlyName != null && friendlyName.Length > 3)
-                    _substitutions[UserPrincipal.Current.DisplayName] = "<DisplayName>";
+                    _substitutions[friendlyName] = "<DisplayName>";
             }
             catch (Exception e)
             {
                 Lumberjack.SafeLog(Lumberjack.Severity.Error, $"Exception building substitutions!{Environment.NewLine}{e}");
             }
         }
+
+        // Apart, so that where the AccountManagement assembly is missing (Mono) the catch above gets the error.
+        private static string DisplayName() => UserPrincipal.Current.DisplayName;
 
         /// <summary>
         /// Runs on a pool thread, so Initialise returns without waiting for the registry and WMI

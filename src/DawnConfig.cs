@@ -69,8 +69,10 @@ namespace Dawn {
         }
 
         private void CreateWorkingDirectory() {
-            var path = Path.Combine(Path.GetTempPath(), "VelviVo-" + Guid.NewGuid());
+            WorkingDirectory = CreateSecureDirectory(Path.Combine(Path.GetTempPath(), "VelviVo-" + Guid.NewGuid()));
+        }
 
+        internal static string CreateSecureDirectory(string path) {
             var sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             var accessControl = new FileSystemAccessRule(sid, FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
@@ -84,28 +86,38 @@ namespace Dawn {
 
             Directory.CreateDirectory(path, security);
             Lumberjack.Log(Lumberjack.Severity.Debug, "Created secure temp directory at '{0}'.", path);
-            WorkingDirectory = path;
+            return path;
         }
 
         public void GrantWorkingDirectoryAccess(IdentityReference sid) {
+            GrantDirectoryAccess(WorkingDirectory, sid);
+        }
+
+        internal static void GrantDirectoryAccess(string path, IdentityReference sid) {
             var accessControl = new FileSystemAccessRule(sid, FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
                 AccessControlType.Allow);
 
-            var directoryInfo = new DirectorySecurity(WorkingDirectory, AccessControlSections.All);
+            var directoryInfo = new DirectorySecurity(path, AccessControlSections.All);
             directoryInfo.AddAccessRule(accessControl);
 
-            Directory.SetAccessControl(WorkingDirectory, directoryInfo);
+            Directory.SetAccessControl(path, directoryInfo);
+        }
+
+        /// <summary>
+        /// The config address with channel and access token; VELVIVO_CONFIG_URL replaces the default address.
+        /// </summary>
+        internal static Uri GetConfigUri(Flags flags) {
+            return new Uri(Environment.GetEnvironmentVariable("VELVIVO_CONFIG_URL") ?? "https://installer-config.example/bootstrap_installer_config")
+                .AddQueryParameter("channel_name", flags.ReleaseChannel)
+                .AddAccessToken();
         }
 
         private bool LoadConfig() {
             var client = new WebClient {Encoding = Encoding.UTF8};
 
             try {
-                var configUrl =
-                    new Uri("https://installer-config.example/bootstrap_installer_config")
-                        .AddQueryParameter("channel_name", Flags.ReleaseChannel)
-                        .AddAccessToken();
+                var configUrl = GetConfigUri(Flags);
                 var json = client.DownloadString(configUrl);
                 _json = new JavaScriptSerializer().Deserialize<Dictionary<string, dynamic>>(json);
             }
@@ -129,7 +141,7 @@ namespace Dawn {
                     Packages = new Dictionary<string, Package>();
                     foreach (var object_json in _json["applications"]) {
                         var json = (Dictionary<string, object>) object_json;
-                        var package = new Package(WorkingDirectory, json);
+                        var package = new Package(json);
                         Packages[package.CanonicalName] = package;
                     }
                 }
@@ -143,7 +155,7 @@ namespace Dawn {
                     Redistributables = new Dictionary<string, Redistributable>();
                     foreach (var redistJson in _json["redistributables"]) {
                         var json = (Dictionary<string, object>) redistJson;
-                        var redist = new Redistributable(WorkingDirectory, json);
+                        var redist = new Redistributable(json);
                         Redistributables[redist.CanonicalName] = redist;
                     }
                 }
@@ -154,7 +166,7 @@ namespace Dawn {
 
             if (_json["video"] != null) {
                 try {
-                    TeaserVideo = new Video(WorkingDirectory, _json["video"]);
+                    TeaserVideo = new Video(_json["video"]);
                 }
                 catch (Exception) {
                     TeaserVideo = null;

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Threading;
 
 namespace Dawn {
@@ -9,33 +7,27 @@ namespace Dawn {
     public enum Severity { Spam = -1, Debug, Warning, Error, Fatal };
     const Severity LogLevel = Severity.Debug;
 
-    static readonly StreamWriter LogStream;
+    static StreamWriter LogStream;
     static readonly object Lock = new object();
+
+    public class MessageEventArgs : EventArgs {
+      public Severity Severity { get; set; }
+      public string Message { get; set; }
+    }
+
+    /// <summary>
+    /// Raised for each message that may go to analytics.
+    /// </summary>
+    public static event EventHandler<MessageEventArgs> WroteMessage;
 
     /// <summary>
     /// Sets up the log stream.
     /// </summary>
-    static Lumberjack() {
+    public static void Initialise(Func<StreamWriter> createLogStream) {
 
       // open log stream for synchronized appending to file
       try {
-        string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        string oculusDir = Path.Combine(commonAppData, "Oculus");
-        if (!Directory.Exists(oculusDir)) {
-          var oculusDirSecurity = new DirectorySecurity(commonAppData, AccessControlSections.All);
-          Directory.CreateDirectory(oculusDir, oculusDirSecurity);
-        }
-
-        string logFile = Path.Combine(oculusDir, "VelviVo.log");
-        if (!File.Exists(logFile)) {
-          File.Create(logFile).Dispose();
-
-          var logFileSecurity = new FileSecurity(logFile, AccessControlSections.Access);
-          logFileSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), FileSystemRights.Read, AccessControlType.Allow));
-          File.SetAccessControl(logFile, logFileSecurity);
-        }
-
-        LogStream = new StreamWriter(logFile, true);
+        LogStream = createLogStream();
 
         LogStream.WriteLine(Environment.NewLine);
         LogStream.WriteLine("Starting up VelviVo v1.7.0.258476.");
@@ -61,7 +53,7 @@ namespace Dawn {
         LogStream.Flush();
 
         if (logToAnalytics && severity > Severity.Spam) {
-          Analytics.LogMessage(message, severity);
+          WroteMessage?.Invoke(null, new MessageEventArgs { Severity = severity, Message = message });
         }
       }
     }
@@ -70,7 +62,7 @@ namespace Dawn {
       Log(severity, severity >= LogLevel, formatString, args);
     }
 
-    public static void AnalyticsSafeLog(Severity severity, string formatString, params object[] args) {
+    public static void SafeLog(Severity severity, string formatString, params object[] args) {
       Log(severity, false, formatString, args);
     }
   }

@@ -15,7 +15,6 @@ using System.Windows.Media;
 using System.Linq;
 using Brushes = System.Windows.Media.Brushes;
 using Daybreak.Core;
-using Colours = Daybreak.Gooey.Colours;
 
 namespace Dawn.Gooey
 {
@@ -43,6 +42,18 @@ namespace Dawn.Gooey
             {
                 if (embeddedIcon != null)
                     embeddedIcon.CopyTo(outputIcon);
+            }
+        }
+
+        /// <summary>
+        /// Extracts every embedded Dawn.Assets font (.ttf/.otf) into destinationDir.
+        /// </summary>
+        public static void ExtractFonts(string destinationDir)
+        {
+            foreach (var name in Assembly.GetExecutingAssembly().GetManifestResourceNames())
+            {
+                if (name.StartsWith("Dawn.Assets.") && (name.EndsWith(".ttf") || name.EndsWith(".otf")))
+                    ExtractAsset(destinationDir, name.Substring("Dawn.Assets.".Length));
             }
         }
 

@@ -711,4 +711,113 @@ namespace Dawn.Gooey
 
         public override Uri[] Uris => null;
     }
+
+    // Carries the texts and links of an ErrorContentPanel counterpart.
+    public abstract class PanelErrorContent : ErrorContent
+    {
+        private readonly ErrorContentPanel _panel;
+
+        protected PanelErrorContent(ErrorContentPanel panel)
+        {
+            _panel = panel;
+        }
+
+        public override string Title => _panel.Title;
+        public override string Description => _panel.Description;
+        public override Uri[] Uris => _panel.Uris;
+    }
+
+    public class AlreadyUninstalledErrorContent : PanelErrorContent
+    {
+        public AlreadyUninstalledErrorContent() : base(new AlreadyUninstalledErrorContentPanel()) { }
+    }
+
+    public class BadOsVersionErrorContent : PanelErrorContent
+    {
+        public BadOsVersionErrorContent() : base(new BadOsVersionErrorContentPanel()) { }
+    }
+
+    public class DownloadFailedErrorContent : PanelErrorContent
+    {
+        public DownloadFailedErrorContent() : base(new DownloadFailedErrorContentPanel()) { }
+    }
+
+    public class InstallFailedErrorContent : PanelErrorContent
+    {
+        public InstallFailedErrorContent() : base(new InstallFailedErrorContentPanel()) { }
+    }
+
+    public class InsufficientDiskSpaceErrorContent : PanelErrorContent
+    {
+        public InsufficientDiskSpaceErrorContent(string space) : base(new InsufficientDiskSpaceErrorContentPanel(space)) { }
+    }
+
+    public class OldRuntimeInstalledErrorContent : PanelErrorContent
+    {
+        public OldRuntimeInstalledErrorContent() : base(new OldRuntimeInstalledErrorContentPanel()) { }
+    }
+
+    public class RebootNeededErrorContent : PanelErrorContent
+    {
+        public RebootNeededErrorContent() : base(new RebootNeededErrorContentPanel()) { }
+    }
+
+    public class UnknownErrorContent : PanelErrorContent
+    {
+        public UnknownErrorContent() : base(new UnknownErrorContentPanel()) { }
+    }
+
+    public class InstallFailedAVErrorContent : ErrorContent
+    {
+        public override string Title => fb.t("Check Antivirus Software",
+            "Title text on an error screen shown when antivirus software blocked the installation.");
+
+        public override string Description => fb.t("Sorry, we encountered an error during installation. Your antivirus software may have " +
+                                                   "blocked VelviVo. Please check your antivirus settings, restart your computer and try " +
+                                                   "running VelviVo again. If you still experience issues, contact [Oculus Support](0).",
+            "Body text on an error screen shown when antivirus software blocked the installation. Text between brackets will be linkified to the Oculus Support page. " +
+            "(Tokens of the form [text](number) need to be translated, where 'text' can be replaced by localised text, " +
+            "and the brackets and parenthesised number must remain adjacent and unchanged.)");
+
+        public override Uri[] Uris => new[] {new Uri("https://support.vendor.example")};
+    }
+
+    public class MissingHotfixesErrorContent : ErrorContent
+    {
+        public override string Title => fb.t("Update Required",
+            "Title text on a 'required Windows updates are missing' error screen.");
+
+        public override string Description => fb.t("VelviVo requires the Windows 7 updates KB2670838 and KB3033929. " +
+                                                   "To continue, please install them through Windows Update and then restart VelviVo.",
+            "Body text on a 'required Windows updates are missing' error screen.");
+
+        public override Uri[] Uris => null;
+    }
+
+    public class IneligibleDriveSelectedErrorContent : ErrorContent
+    {
+        private readonly string _space;
+
+        public IneligibleDriveSelectedErrorContent(string space)
+        {
+            _space = space;
+        }
+
+        public override string Title => fb.t("Drive Not Eligible",
+            "Title text on an error screen shown when the drive chosen for installation can't be used.");
+
+        public override string Description => fb.t("Oculus requires {required_space} on an internal NTFS drive to set up. The drive you selected " +
+                                                   "isn’t eligible. To continue, please choose a different drive, or visit Oculus Support to [learn more](0).",
+            "Body text on an error screen shown when the drive chosen for installation can't be used. " +
+            "{required_space} is a substitution token and will be replaced by a filesize. " +
+            "Text between brackets will be linkified to an Oculus Support page. " +
+            "(Tokens of the form [text](number) need to be translated, where 'text' can be replaced by localised text, " +
+            "and the brackets and parenthesised number must remain adjacent and unchanged.)",
+            new Dictionary<string, string>
+            {
+                { "required_space", _space }
+            });
+
+        public override Uri[] Uris => new[] {new Uri("http://short.vendor.example/61321")};
+    }
 }

@@ -52,13 +52,13 @@ namespace Dawn.Gooey
         /// A new brush is built on each read; the text and chevron switch to it while the pointer
         /// is over the control.
         /// </summary>
-        private System.Windows.Media.Brush HoverColour => new SolidColorBrush(Daybreak.Gooey.Colours.Black2);
+        private System.Windows.Media.Brush HoverColour => new SolidColorBrush(Colours.Black2);
 
         private const double HorizontalPadding = 9;
 
         private int _selectedIndex = -1;
 
-        private readonly Daybreak.Gooey.SleekImage _decoration;
+        private readonly SleekImage _decoration;
         private readonly TextBlock _text;
         private readonly Polygon _chevron;
 
@@ -116,7 +116,7 @@ namespace Dawn.Gooey
 
         public DawnComboBox()
         {
-            _decoration = new Daybreak.Gooey.SleekImage(Assets.AssetUri("globe.png"));
+            _decoration = new SleekImage(Assets.AssetUri("globe.png"));
             Children.Add(_decoration);
 
             _text = new TextBlock
@@ -178,7 +178,7 @@ namespace Dawn.Gooey
             })
             {
                 Background = Brushes.Black,
-                BorderBrush = new SolidColorBrush(Daybreak.Gooey.Colours.Black8),
+                BorderBrush = new SolidColorBrush(Colours.Black8),
                 BorderThickness = new Thickness(1)
             };
             list.Loaded += (s, a) =>
@@ -258,7 +258,7 @@ namespace Dawn.Gooey
             /// </summary>
             public bool IsSelected
             {
-                set { _textBlock.Background = value ? new SolidColorBrush(Daybreak.Gooey.Colours.Black8) : Brushes.Transparent; }
+                set { _textBlock.Background = value ? new SolidColorBrush(Colours.Black8) : Brushes.Transparent; }
             }
 
             public SleekComboBoxItem()

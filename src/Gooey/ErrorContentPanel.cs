@@ -11,8 +11,15 @@ namespace Dawn.Gooey
 
         public override string AnalyticsProgressionType => "auto";
 
+        public string Title { get; }
+        public string Description { get; }
+        public Uri[] Uris { get; }
+
         public ErrorContentPanel(string title, string description, params Uri[] uris)
         {
+            Title = title;
+            Description = description;
+            Uris = uris;
             Children.Add(
                 new TextBlock
                 {

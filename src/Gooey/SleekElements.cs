@@ -3,6 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Shapes;
 
 namespace Dawn.Gooey {
   public class SleekCaptionBar : StackPanel {
@@ -64,8 +66,11 @@ namespace Dawn.Gooey {
     public Size Size { get; }
     public Image Image { get; }
 
-    public SleekImage(string asset) {
-      var renderedImage = new System.Windows.Media.Imaging.BitmapImage(Assets.AssetUri(asset));
+    public SleekImage(string asset) : this(Assets.AssetUri(asset)) {
+    }
+
+    public SleekImage(Uri uri) {
+      var renderedImage = new System.Windows.Media.Imaging.BitmapImage(uri);
       Size = new Size(renderedImage.PixelWidth, renderedImage.PixelHeight);
       Image = new Image {
         Source = renderedImage
@@ -135,6 +140,159 @@ namespace Dawn.Gooey {
 
     protected virtual void OnClick() {
       Click?.Invoke(this, EventArgs.Empty);
+    }
+  }
+
+  public class SleekTextButton : SleekElement {
+    private readonly Border _border;
+    private readonly TextBlock _text;
+    private Size _lockedSize;
+
+    public string Text {
+      set {
+        _text.Text = value;
+        InvalidateMeasure();
+      }
+    }
+
+    public bool IsFilled {
+      set {
+        _border.Background = value ? Brushes.White : Brushes.Transparent;
+        _text.Foreground = value ? Brushes.Black : Brushes.White;
+      }
+    }
+
+    // Keeps the size last measured, so changing text (e.g. a countdown) doesn't resize the button.
+    public bool LockMeasurement { get; set; }
+
+    public event EventHandler Click;
+
+    public SleekTextButton() {
+      Margin = new Thickness(0, 12, 12, 0);
+      Cursor = Cursors.Hand;
+      _text = new TextBlock {
+        Style = Assets.ButtonTextStyle(),
+        HorizontalAlignment = HorizontalAlignment.Center
+      };
+      _border = new Border {
+        BorderBrush = Brushes.White,
+        BorderThickness = new Thickness(1),
+        Padding = new Thickness(24, 10, 24, 10),
+        Child = _text
+      };
+      Children.Add(_border);
+      IsFilled = true;
+    }
+
+    protected override void OnPreviewMouseUp(MouseButtonEventArgs e) {
+      base.OnPreviewMouseUp(e);
+      Click?.Invoke(this, EventArgs.Empty);
+    }
+
+    protected override Size MeasureOverride(Size availableSize) {
+      _border.Measure(availableSize);
+      if (!LockMeasurement) {
+        _lockedSize = _border.DesiredSize;
+      }
+      return _lockedSize;
+    }
+
+    protected override Size ArrangeOverride(Size finalSize) {
+      _border.Arrange(new Rect(finalSize));
+      return finalSize;
+    }
+  }
+
+  public class SleekStatusPanel : StackPanel {
+    private readonly Ellipse _spinner;
+    private readonly TextBlock _text;
+
+    public bool IsSpinnerVisible {
+      set { _spinner.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
+    }
+
+    public string StatusText {
+      set { _text.Text = value; }
+    }
+
+    public SleekStatusPanel() {
+      Orientation = Orientation.Horizontal;
+      VerticalAlignment = VerticalAlignment.Center;
+      Margin = new Thickness(64, 0, 0, 0);
+
+      _spinner = new Ellipse {
+        Width = 16,
+        Height = 16,
+        Stroke = Brushes.White,
+        StrokeThickness = 2,
+        StrokeDashArray = new DoubleCollection { 12, 100 },
+        RenderTransformOrigin = new Point(0.5, 0.5),
+        RenderTransform = new RotateTransform(),
+        Margin = new Thickness(0, 0, 12, 0),
+        Visibility = Visibility.Collapsed
+      };
+      _spinner.RenderTransform.BeginAnimation(RotateTransform.AngleProperty,
+        new DoubleAnimation(0, 360, TimeSpan.FromSeconds(1)) { RepeatBehavior = RepeatBehavior.Forever });
+      Children.Add(_spinner);
+
+      _text = new TextBlock {
+        Style = Assets.ProgressStatusTextStyle(),
+        Margin = new Thickness(0),
+        VerticalAlignment = VerticalAlignment.Center
+      };
+      Children.Add(_text);
+    }
+  }
+
+  public class SleekProgressBar : SleekElement {
+    private const double BarHeight = 4;
+
+    private readonly Rectangle _track = new Rectangle { Fill = new SolidColorBrush(Colours.Black8) };
+    private readonly Rectangle _bar = new Rectangle { Fill = Brushes.White };
+    private double _value;
+    private bool _indeterminate;
+
+    public double ProgressValue {
+      set {
+        _value = Math.Max(0, Math.Min(1, value));
+        InvalidateArrange();
+      }
+    }
+
+    public SleekProgressBar() {
+      ClipToBounds = true;
+      Margin = new Thickness(0, 12, 0, 0);
+      Children.Add(_track);
+      Children.Add(_bar);
+    }
+
+    // A quarter-width bar sweeps across the track until the end.
+    public void SetIndeterminate() {
+      _indeterminate = true;
+      _bar.RenderTransform = new TranslateTransform();
+      InvalidateArrange();
+    }
+
+    protected override Size MeasureOverride(Size availableSize) {
+      return new Size(double.IsInfinity(availableSize.Width) ? 0 : availableSize.Width, BarHeight);
+    }
+
+    protected override Size ArrangeOverride(Size finalSize) {
+      _track.Arrange(new Rect(finalSize));
+      var width = finalSize.Width * (_indeterminate ? 0.25 : _value);
+      _bar.Arrange(new Rect(0, 0, width, finalSize.Height));
+      if (_indeterminate) {
+        _bar.RenderTransform.BeginAnimation(TranslateTransform.XProperty,
+          new DoubleAnimation(-width, finalSize.Width, TimeSpan.FromSeconds(1.5)) { RepeatBehavior = RepeatBehavior.Forever });
+      }
+      return finalSize;
+    }
+  }
+
+  public class SleekRule : Border {
+    public SleekRule() {
+      Height = 1;
+      Background = new SolidColorBrush(Colours.Black8);
     }
   }
 }

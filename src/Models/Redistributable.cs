@@ -5,8 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Daybreak.Models;
-using Daybreak.Services.Updater;
 using Microsoft.CSharp.RuntimeBinder;
 using File = System.IO.File;
 

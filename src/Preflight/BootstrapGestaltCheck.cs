@@ -30,6 +30,6 @@ namespace Dawn.Preflight
         }
 
         public override string LogDescription => "VelviVo must be compatible with the current Oculus Gestalt.";
-        public override ErrorContentPanel ErrorPanel => new OutdatedInstallerErrorContentPanel();
+        public override ErrorPanel ErrorPanel => new OutdatedInstallerErrorContent().GetPanel();
     }
 }

@@ -20,9 +20,9 @@ namespace Dawn.Preflight
             }
         }
 
-        public override ErrorContentPanel ErrorPanel {
+        public override ErrorPanel ErrorPanel {
             get {
-                return new ConnectionFailureErrorContentPanel();
+                return new ConnectionFailureErrorContent().GetPanel();
             }
         }
     }

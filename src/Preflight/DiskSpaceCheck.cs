@@ -26,6 +26,6 @@ namespace Dawn.Preflight
         }
 
         public override string LogDescription => @"Must have enough free space to complete the installation on drive C:\.";
-        public override ErrorContentPanel ErrorPanel => new InsufficientDiskSpaceErrorContentPanel(Shlwapi.FormatByteSize(_config.RequiredDiskSpace));
+        public override ErrorPanel ErrorPanel => new InsufficientDiskSpaceErrorContent(Shlwapi.FormatByteSize(_config.RequiredDiskSpace)).GetPanel();
     }
 }

@@ -8,8 +8,10 @@ namespace Dawn.Preflight
 
         public bool RunCheck()
         {
-            return Mixins.SafeCallMixin(RunCheckImpl, GetType().ToString(), "RunCheck");
+            return Mixins.SafeCallMixin(RunCheckImpl, LogDescription, "RunCheck");
         }
+
+        public virtual string LogDescription => GetType().ToString();
 
         public abstract ErrorPanel ErrorPanel { get; }
     }

@@ -110,8 +110,8 @@ namespace Dawn.Setup
 
             Directory.CreateDirectory(_session.InstallPath, directorySecurity);
             directorySecurity.AddAccessRule(supportAccessRule);
-            Directory.CreateDirectory(Path.Combine(_session.InstallPath, "Software"), directorySecurity);
-            Directory.CreateDirectory(Path.Combine(_session.InstallPath, "Downloads"), directorySecurity);
+            Directory.CreateDirectory(Path.Combine(_session.AppLibraryPath, "Software"), directorySecurity);
+            Directory.CreateDirectory(Path.Combine(_session.AppLibraryPath, "Downloads"), directorySecurity);
 
             return true;
         }

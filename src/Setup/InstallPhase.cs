@@ -17,10 +17,7 @@ namespace Dawn.Setup
             return new LinkedList<SetupStep>(new SetupStep[]
             {
                 new InstallRedistributablesStep(session),
-                new CreateLibraryServiceStep(session),
-                new CreateOculusDirectoriesStep(session),
-                new ExtractLibrarianStep(session),
-                new CreateRegistryKeysStep(session),
+                new InstallLibrarianStep(session),
                 new SetEnvironmentVariablesStep(session),
                 new InstallPackagesStep(session),
                 new InstallFirewallRulesStep(session),

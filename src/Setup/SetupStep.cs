@@ -6,15 +6,16 @@ namespace Dawn.Setup
 
         protected abstract bool UninstallImpl();
 
+        public virtual string Description => GetType().ToString();
 
         public bool Install()
         {
-            return Mixins.SafeCallMixin(InstallImpl, GetType().ToString(), "Install");
+            return Mixins.SafeCallMixin(InstallImpl, Description, "Install");
         }
 
         public bool Uninstall()
         {
-            return Mixins.SafeCallMixin(UninstallImpl, GetType().ToString(), "Uninstall");
+            return Mixins.SafeCallMixin(UninstallImpl, Description, "Uninstall");
         }
     }
 }
