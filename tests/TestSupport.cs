@@ -11,11 +11,12 @@ namespace VelviVo.Tests
 {
     public static class TestSupport
     {
-        /// <summary>A new empty folder under the temp path.</summary>
+        /// <summary>A new empty folder under the temp path, deleted when the tests end.</summary>
         public static string TempDir()
         {
             var dir = Path.Combine(Path.GetTempPath(), "velvivo-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            AppDomain.CurrentDomain.DomainUnload += (s, a) => { if (Directory.Exists(dir)) Directory.Delete(dir, true); };
             return dir;
         }
 
