@@ -24,7 +24,7 @@ namespace VelviVo.Server
         private const string PrivateExponent = "LLQxkpzkiA048JFB4SuTSFWbdF/43wHDqIV2JHH+OJomtYg1ve0STsyp5abG5UpAWZVHnoLIy97VYsm8hp0LbqRh6j/hYkeelA4LSyi6605KxDTj6Bb4Lm24FttuUaEEhBe6UjMPv20rECqSUZKtRAETiYFrLlHaA0iI37N1RuchvLR9K4FJcqRiJkBk0FzYUBIalglcKi2qWeg8nZoOsR3FGN1UQ5Pg0z9Kvw+NEqUX2l+9ru1vZXX4vvP6JcAk1MRxitGt/Z37W1WFMe+5GIalcYkrybccQd5ixWR3F5jXFF0A7RGTsqAKCPp2FbxafwaaAMShHy97bYD3brWhYQ==";
 
         private readonly string _filesDir;
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly TcpListener _listener;
 
         public int Port { get; }
         public string BaseUrl => $"http://127.0.0.1:{Port}/";
@@ -42,75 +42,77 @@ namespace VelviVo.Server
         public InstallerServer(string filesDir, int port)
         {
             _filesDir = filesDir;
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Port = port;
-            _listener.Prefixes.Add(BaseUrl);
+            _listener = new TcpListener(IPAddress.Loopback, port);
+            _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         }
 
         public void Start()
         {
-            _listener.Start();
             new Thread(() =>
             {
                 try
                 {
                     while (true)
                     {
-                        var context = _listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                        var client = _listener.AcceptTcpClient();
+                        new Thread(() => Handle(client)) { IsBackground = true }.Start();
                     }
                 }
-                catch (Exception) { } // Stop() ends GetContext.
+                catch (Exception) { } // Stop() ends AcceptTcpClient.
             }) { IsBackground = true }.Start();
         }
 
         public void Stop()
         {
-            _listener.Close();
+            _listener.Stop();
         }
 
-        private void Handle(HttpListenerContext context)
+        /// <summary>
+        /// One HTTP/1.1 request a connection: the request line and headers, a Content-Length body, then the answer and close.
+        /// </summary>
+        private void Handle(TcpClient client)
         {
-            var request = context.Request;
-            var response = context.Response;
-            lock (Requests)
-                Requests.Add($"{request.HttpMethod} {request.Url.PathAndQuery} {request.Headers["Range"]}".TrimEnd());
-            try
+            using (client)
+            using (var stream = client.GetStream())
             {
-                var path = request.Url.AbsolutePath;
-                if (request.HttpMethod == "POST")
+                try
                 {
-                    using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                    var head = new List<byte>();
+                    while (head.Count < 4 || head[head.Count - 1] != '\n' || head[head.Count - 3] != '\n')
                     {
-                        var body = reader.ReadToEnd();
-                        lock (AnalyticsPosts)
-                            AnalyticsPosts.Add(body);
+                        var b = stream.ReadByte();
+                        if (b < 0)
+                            return;
+                        head.Add((byte)b);
                     }
-                    Write(response, "{\"success\":true}");
+                    var lines = Encoding.ASCII.GetString(head.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = lines[0].Split(' ');
+                    var headers = lines.Skip(1).Select(l => l.Split(new[] { ':' }, 2))
+                        .ToDictionary(h => h[0].Trim().ToLowerInvariant(), h => h[1].Trim());
+                    headers.TryGetValue("range", out var range);
+                    lock (Requests)
+                        Requests.Add($"{parts[0]} {parts[1]} {range}".TrimEnd());
+
+                    var path = parts[1].Split('?')[0];
+                    if (parts[0] == "POST")
+                    {
+                        if (headers.ContainsKey("expect"))
+                            Send(stream, "100 Continue", null, null, null);
+                        var body = new byte[headers.TryGetValue("content-length", out var length) ? int.Parse(length) : 0];
+                        for (int read = 0, n; read < body.Length && (n = stream.Read(body, read, body.Length - read)) > 0; read += n) { }
+                        lock (AnalyticsPosts)
+                            AnalyticsPosts.Add(Encoding.UTF8.GetString(body));
+                        Send(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes("{\"success\":true}"), null);
+                    }
+                    else if (path == "/bootstrap_installer_config")
+                        Send(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(BuildConfig()), null);
+                    else if (path.StartsWith("/files/") && File.Exists(FilePath(path)))
+                        SendFile(stream, range, FilePath(path));
+                    else
+                        Send(stream, "404 Not Found", null, new byte[0], null);
                 }
-                else if (path == "/bootstrap_installer_config")
-                {
-                    Write(response, BuildConfig());
-                }
-                else if (path.StartsWith("/files/") && File.Exists(FilePath(path)))
-                {
-                    SendFile(request, response, FilePath(path));
-                }
-                else
-                {
-                    response.StatusCode = 404;
-                    response.Close();
-                }
-            }
-            catch (Exception)
-            {
-                response.Abort();
+                catch (Exception) { } // The client went away.
             }
         }
 
@@ -119,23 +121,37 @@ namespace VelviVo.Server
             return Path.Combine(_filesDir, Path.GetFileName(Uri.UnescapeDataString(path.Substring("/files/".Length))));
         }
 
-        private static void Write(HttpListenerResponse response, string text)
+        /// <summary>
+        /// Writes the status line, headers and the first `count` bytes of the body (all of it when null); a null body sends
+        /// the status line alone, as 100 Continue wants.
+        /// </summary>
+        private static void Send(Stream stream, string status, string contentType, byte[] body, string contentRange,
+            int offset = 0, long? length = null, long? count = null)
         {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            response.ContentType = "application/json";
-            response.ContentLength64 = bytes.Length;
-            response.OutputStream.Write(bytes, 0, bytes.Length);
-            response.Close();
+            var head = $"HTTP/1.1 {status}\r\n";
+            if (body != null)
+            {
+                head += $"Content-Length: {length ?? body.Length}\r\nConnection: close\r\n";
+                if (contentType != null)
+                    head += $"Content-Type: {contentType}\r\n";
+                if (contentRange != null)
+                    head += $"Content-Range: {contentRange}\r\n";
+            }
+            var bytes = Encoding.ASCII.GetBytes(head + "\r\n");
+            stream.Write(bytes, 0, bytes.Length);
+            if (body != null)
+                stream.Write(body, offset, (int)(count ?? length ?? body.Length));
+            stream.Flush();
         }
 
         /// <summary>
         /// Answers "Range: bytes=start-[end]" with 206 and Content-Range, else 200 with the whole file.
         /// </summary>
-        private void SendFile(HttpListenerRequest request, HttpListenerResponse response, string file)
+        private void SendFile(Stream stream, string range, string file)
         {
             var data = File.ReadAllBytes(file);
             long start = 0, end = data.Length - 1;
-            var range = request.Headers["Range"];
+            string status = "200 OK", contentRange = null;
             if (range != null && range.StartsWith("bytes="))
             {
                 var parts = range.Substring(6).Split('-');
@@ -144,28 +160,18 @@ namespace VelviVo.Server
                     end = Math.Min(end, long.Parse(parts[1]));
                 if (start > end)
                 {
-                    response.StatusCode = 416;
-                    response.AddHeader("Content-Range", $"bytes */{data.Length}");
-                    response.Close();
+                    Send(stream, "416 Range Not Satisfiable", null, new byte[0], $"bytes */{data.Length}");
                     return;
                 }
-                response.StatusCode = 206;
-                response.AddHeader("Content-Range", $"bytes {start}-{end}/{data.Length}");
+                status = "206 Partial Content";
+                contentRange = $"bytes {start}-{end}/{data.Length}";
             }
-            response.ContentType = "application/octet-stream";
-            response.ContentLength64 = end - start + 1;
 
+            // A cut response promises the whole length, sends part of it and drops the connection.
             var cut = CutAfter;
             CutAfter = null;
-            if (cut.HasValue && cut < end - start + 1)
-            {
-                response.OutputStream.Write(data, (int)start, (int)cut);
-                response.OutputStream.Flush();
-                response.Abort();
-                return;
-            }
-            response.OutputStream.Write(data, (int)start, (int)(end - start + 1));
-            response.Close();
+            Send(stream, status, "application/octet-stream", data, contentRange, (int)start, end - start + 1,
+                cut.HasValue && cut < end - start + 1 ? cut : null);
         }
 
         /// <summary>
