@@ -59,9 +59,7 @@ namespace VelviVo.Tests
             var dir = TestSupport.TempDir();
             File.WriteAllBytes(Path.Combine(dir, "teaser.wmv"), new byte[10]);
             File.WriteAllBytes(Path.Combine(dir, "core.zip"), Package);
-            var server = new InstallerServer(dir, 0);
-            server.Start();
-            Environment.SetEnvironmentVariable("VELVIVO_CONFIG_URL", server.ConfigUrl);
+            var server = TestSupport.StartServer(dir);
             var session = Session();
             try
             {
@@ -79,7 +77,6 @@ namespace VelviVo.Tests
             {
                 session.Teardown(true);
                 server.Stop();
-                Directory.Delete(dir, true);
             }
         }
 

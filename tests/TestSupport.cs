@@ -26,6 +26,12 @@ namespace VelviVo.Tests
             var dir = TempDir();
             foreach (var (name, content) in files)
                 File.WriteAllBytes(Path.Combine(dir, name), content);
+            return StartServer(dir);
+        }
+
+        /// <summary>Starts the server stand-in on the files in dir and points the installer's settings at it.</summary>
+        public static InstallerServer StartServer(string dir)
+        {
             var server = new InstallerServer(dir, 0);
             server.Start();
             Environment.SetEnvironmentVariable("VELVIVO_CONFIG_URL", server.ConfigUrl);
