@@ -74,7 +74,7 @@ namespace Dawn
         /// </summary>
         private static string ToUnixTime(this DateTime dt)
         {
-            DateTime unixEpoch = new DateTime(1970, 1, 1);
+            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return dt.MinusInSeconds(unixEpoch);
         }
 
@@ -108,11 +108,6 @@ namespace Dawn
             _startTime = DateTime.Now;
             _lastEventTime = DateTime.Now;
 
-            // We've got to run this asynchronously because of some horrendous busyloop that needs to terminate.
-            _initTask = Task.Run(new Action(InitialiseAsync), _cancelToken);
-            // The loop runs for the whole session and blocks on _initTask before its first Tick.
-            _loopTask = Task.Run(new Action(Loop));
-
             _substitutions = new Dictionary<string, string>();
 
             try
@@ -135,6 +130,12 @@ namespace Dawn
             {
                 Lumberjack.SafeLog(Lumberjack.Severity.Error, $"Exception building substitutions!{Environment.NewLine}{e}");
             }
+
+            // The substitutions are complete before the loop can Tick and read them.
+            // We've got to run this asynchronously because of some horrendous busyloop that needs to terminate.
+            _initTask = Task.Run(new Action(InitialiseAsync), _cancelToken);
+            // The loop runs for the whole session and blocks on _initTask before its first Tick.
+            _loopTask = Task.Run(new Action(Loop));
         }
 
         // Apart, so that where the AccountManagement assembly is missing (Mono) the catch above gets the error.
@@ -407,7 +408,7 @@ namespace Dawn
         {
             double totalTransferTime = 0, startTransferTime = 0;
 
-            // With no StartTransferTime, both times stay 0.
+            // With no StartTransferTime, both times and the rate stay 0.
             if (state.StartTransferTime != null)
             {
                 // So transfer starts at StartTransferTime and ends at EndTime
@@ -427,7 +428,7 @@ namespace Dawn
                 ["domain"] = downloadable.Uri.Host,
                 ["start_transfer_time"] = Math.Round(startTransferTime), // ms
                 ["total_transfer_time"] = Math.Round(totalTransferTime), // ms
-                ["transfer_rate_avg"] = Math.Round(state.TotalRead / (totalTransferTime / 1000d)), // bytes/(ms/1000) = bytes/s
+                ["transfer_rate_avg"] = totalTransferTime > 0 ? Math.Round(state.TotalRead / (totalTransferTime / 1000d)) : 0d, // bytes/(ms/1000) = bytes/s
 
                 ["package_name"] = downloadable.CanonicalName,
                 ["success"] = state.Success,

@@ -113,6 +113,12 @@ namespace Dawn
 		{
 			try
 			{
+				if (!Wincrypt.VerifyFileSignature(path))
+				{
+					Lumberjack.Log(Lumberjack.Severity.Error, "WinVerifyTrust() failed.");
+					return false;
+				}
+
 				var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
 				var chain = new X509Chain();
 

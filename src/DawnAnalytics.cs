@@ -126,7 +126,7 @@ namespace Dawn
 
         private static Dictionary<string, object> BuildLogFileDownloadExtra(ISetupFile file, DateTime? startTransferTime, DateTime startRequestTime, DateTime endTime, long totalBytesRead, long? fileSize, int tries, bool success)
         {
-            // Both timings stay zero when no transfer start was recorded.
+            // Both timings and the rate stay zero when no transfer start was recorded.
             double totalTransferTimeMs = 0;
             double startTransferTimeMs = 0;
             if (startTransferTime != null)
@@ -148,7 +148,7 @@ namespace Dawn
                 {"domain", file.Uri.Host },
                 {"start_transfer_time", Math.Round(startTransferTimeMs) },
                 {"total_transfer_time", Math.Round(totalTransferTimeMs)},
-                {"transfer_rate_avg", Math.Round(totalBytesRead / (totalTransferTimeMs / 1000.0))},
+                {"transfer_rate_avg", totalTransferTimeMs > 0 ? Math.Round(totalBytesRead / (totalTransferTimeMs / 1000.0)) : 0d},
                 {"package_name",file.FileName },
                 {"success", success },
                 {"bytes_down", totalBytesRead },

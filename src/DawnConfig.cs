@@ -33,13 +33,14 @@ namespace Dawn {
         }
 
         public Video TeaserVideo { get; private set; }
-        public Dictionary<string, Package> Packages { get; private set; }
-        public Dictionary<string, Redistributable> Redistributables { get; private set; }
+        public Dictionary<string, Package> Packages { get; private set; } = new Dictionary<string, Package>();
+        public Dictionary<string, Redistributable> Redistributables { get; private set; } = new Dictionary<string, Redistributable>();
 
         public List<Downloadable> Downloadables {
             get {
                 var downloads = new List<Downloadable>();
-                downloads.Add(TeaserVideo);
+                if (TeaserVideo != null)
+                    downloads.Add(TeaserVideo);
                 downloads.AddRange(Redistributables.Values.ToList());
                 downloads.AddRange(Packages.Values.ToList());
                 return downloads;
@@ -114,15 +115,15 @@ namespace Dawn {
         }
 
         private bool LoadConfig() {
-            var client = new WebClient {Encoding = Encoding.UTF8};
-
-            try {
-                var configUrl = GetConfigUri(Flags);
-                var json = client.DownloadString(configUrl);
-                _json = new JavaScriptSerializer().Deserialize<Dictionary<string, dynamic>>(json);
-            }
-            catch (Exception) {
-                return false;
+            using (var client = new WebClient {Encoding = Encoding.UTF8}) {
+                try {
+                    var configUrl = GetConfigUri(Flags);
+                    var json = client.DownloadString(configUrl);
+                    _json = new JavaScriptSerializer().Deserialize<Dictionary<string, dynamic>>(json);
+                }
+                catch (Exception) {
+                    return false;
+                }
             }
 
             if (_json["gestalt_version"] != null && _json["gestalt_version"] is string) {
@@ -136,7 +137,7 @@ namespace Dawn {
             else
                 return false;
 
-            if (_json["applications"] != null) {
+            if (_json.ContainsKey("applications") && _json["applications"] != null) {
                 try {
                     Packages = new Dictionary<string, Package>();
                     foreach (var object_json in _json["applications"]) {
@@ -147,10 +148,11 @@ namespace Dawn {
                 }
                 catch (Exception) {
                     Packages = null;
+                    return false;
                 }
             }
 
-            if (_json["redistributables"] != null) {
+            if (_json.ContainsKey("redistributables") && _json["redistributables"] != null) {
                 try {
                     Redistributables = new Dictionary<string, Redistributable>();
                     foreach (var redistJson in _json["redistributables"]) {
@@ -161,10 +163,11 @@ namespace Dawn {
                 }
                 catch (Exception) {
                     Redistributables = null;
+                    return false;
                 }
             }
 
-            if (_json["video"] != null) {
+            if (_json.ContainsKey("video") && _json["video"] != null) {
                 try {
                     TeaserVideo = new Video(_json["video"]);
                 }

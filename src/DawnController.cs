@@ -254,7 +254,7 @@ namespace Dawn
         {
             if (_flags.UnattendedMode)
             {
-                Lumberjack.Log(Lumberjack.Severity.Debug, $"Unattended mode -- not waiting for user interaction on {typeof(ContentPanel)}.");
+                Lumberjack.Log(Lumberjack.Severity.Debug, $"Unattended mode -- not waiting for user interaction on {panel.GetType()}.");
                 return Task.FromResult<object>(null);
             }
 
@@ -268,7 +268,7 @@ namespace Dawn
         {
             if (_flags.UnattendedMode)
             {
-                Lumberjack.Log(Lumberjack.Severity.Debug, $"Unattended mode -- not waiting for user interaction on {typeof(ContentPanel)}.");
+                Lumberjack.Log(Lumberjack.Severity.Debug, $"Unattended mode -- not waiting for user interaction on {panel.GetType()}.");
                 return Task.FromResult(panel.DefaultChoice);
             }
 
@@ -418,6 +418,19 @@ namespace Dawn
                 _window.MainPanel.IsSpinnerVisible = false;
                 _window.MainPanel.StatusText = null;
 
+                // Don't install over a partly removed installation.
+                if (!uninstallTask.Result)
+                {
+                    _setupCompleted = true;
+
+                    var failPanel = GetErrorPanel();
+                    _window.MainPanel.Content = failPanel;
+                    await WaitForUserInteraction(failPanel);
+
+                    CloseWindow();
+                    return;
+                }
+
                 // Setup downloader
                 var installingPanel = new InstallingContentPanel(_session.Config.TotalDownloadSize);
                 _window.MainPanel.SetBlankUnderlay();
@@ -549,8 +562,8 @@ namespace Dawn
                 _window.MainPanel.IsSpinnerVisible = false;
                 _window.MainPanel.StatusText = null;
 
-                // Display completion page.
-                UninstallFinishContentPanel finishPanel = new UninstallFinishContentPanel();
+                // Display completion page, or the failure page.
+                ContentPanel finishPanel = uninstallTask.Result ? new UninstallFinishContentPanel() : (ContentPanel)GetErrorPanel();
                 _window.MainPanel.Content = finishPanel;
                 await WaitForUserInteraction(finishPanel);
 

@@ -107,37 +107,42 @@ namespace Dawn
 			{
 				StartRequestTime = DateTime.Now
 			};
-			do
+			try
 			{
-				if (state.Tries > 0)
+				do
 				{
-					Lumberjack.Log(Lumberjack.Severity.Debug, $"Retrying download for '{downloadable.CanonicalName}'.");
-					Task.Delay(InitialBackoff * state.Tries).Wait();
+					if (state.Tries > 0)
+					{
+						Lumberjack.Log(Lumberjack.Severity.Debug, $"Retrying download for '{downloadable.CanonicalName}'.");
+						Task.Delay(InitialBackoff * state.Tries).Wait();
+					}
+
+					++state.Tries;
+
+					var attemptState = new AttemptState(state);
+
+					var request = (HttpWebRequest)WebRequest.Create(downloadable.Uri);
+					attemptState.Request = request;
+					request.AddRange(state.TotalRead);
+
+					request.UserAgent = Constants.UserAgent;
+
+					ThreadPool.RegisterWaitForSingleObject(
+						request.BeginGetResponse(new AsyncCallback(HTTPResponseCallback), attemptState).AsyncWaitHandle,
+						TimeoutCallback, attemptState, DownloadTimeout, true);
+
+					attemptState.AllDone.WaitOne();
+
+					Lumberjack.Log(Lumberjack.Severity.Spam, $"Downloaded {state.TotalRead} bytes out of {downloadable.FileSize}");
 				}
-
-				++state.Tries;
-
-				var attemptState = new AttemptState(state);
-
-				var request = (HttpWebRequest)WebRequest.Create(downloadable.Uri);
-				attemptState.Request = request;
-				request.AddRange(state.TotalRead);
-
-				request.UserAgent = Constants.UserAgent;
-
-				ThreadPool.RegisterWaitForSingleObject(
-					request.BeginGetResponse(new AsyncCallback(HTTPResponseCallback), attemptState).AsyncWaitHandle,
-					TimeoutCallback, attemptState, DownloadTimeout, true);
-
-				attemptState.AllDone.WaitOne();
-
-				Lumberjack.Log(Lumberjack.Severity.Spam, $"Downloaded {state.TotalRead} bytes out of {downloadable.FileSize}");
+				while ((!state.FileSize.HasValue || state.TotalRead < state.FileSize) && state.Tries < MaxTries && !token.IsCancellationRequested);
 			}
-			while ((!state.FileSize.HasValue || state.TotalRead < state.FileSize) && state.Tries < MaxTries);
+			finally
+			{
+				state.OutFile.Close();
+			}
 
 			state.EndTime = DateTime.Now;
-
-			state.OutFile.Close();
 
 			if (!state.FileSize.HasValue || state.TotalRead < state.FileSize)
 			{
@@ -181,8 +186,8 @@ namespace Dawn
 					return;
 				}
 
-				// If we don't know the true file size, use the one we received now.
-				if (!attemptState.State.FileSize.HasValue)
+				// If we don't know the true file size, use the one we received now, if the server sent one.
+				if (!attemptState.State.FileSize.HasValue && response.ContentLength >= 0)
 				{
 					attemptState.State.FileSize = response.ContentLength;
 				}

@@ -64,7 +64,7 @@ namespace Dawn
 						if (tlStream == null)
 						{
 							Lumberjack.Log(Lumberjack.Severity.Error, $"Failed to load {project} translations for locale '{fbtlocale}'!");
-							return;
+							continue;
 						}
 
 						using (StreamReader tlReader = new StreamReader(tlStream, Encoding.UTF8))

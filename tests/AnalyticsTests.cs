@@ -1,11 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Web.Script.Serialization;
 using Dawn;
+using Dawn.Models;
 using Xunit;
 
 namespace VelviVo.Tests
@@ -25,8 +27,17 @@ namespace VelviVo.Tests
             TestSupport.EnsureWindowsVersionKeys();
             var user = Environment.UserName;
             var placeholder = user.Length > 3 ? "<UserName>" : user;
+            // Event times are Unix times whatever the local time zone.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
             try
             {
+                // A download whose transfer never started still makes a packet that parses.
+                var video = new Video(new Dictionary<string, object> { ["uri"] = "http://127.0.0.1/never-started.wmv", ["size"] = "1", ["duration_ms"] = "1" });
+                var state = new FileDownloader.RequestState(Path.Combine(TestSupport.TempDir(), "teaser.wmv"), CancellationToken.None);
+                state.OutFile.Close();
+                Analytics.LogPackageDownload(video, state);
                 Analytics.LogEvent("test_a", new Dictionary<string, object>
                 {
                     ["path"] = $@"C:\Users\{user}\AppData",
@@ -43,6 +54,10 @@ namespace VelviVo.Tests
                 lock (server.AnalyticsPosts)
                     posts = server.AnalyticsPosts.ToList();
                 var first = Events(posts[0]);
+                var time = double.Parse((string)((Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(posts[0])["message"])["time"]);
+                Assert.InRange(time - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), -60, 60);
+                var download = first.Select(e => (Dictionary<string, object>)e["extra"]).Single(e => e.ContainsKey("url") && $"{e["url"]}".Contains("never-started"));
+                Assert.Equal(0, Convert.ToDouble(download["transfer_rate_avg"]));
                 var a = (Dictionary<string, object>)first.Single(e => (string)e["name"] == "test_a")["extra"];
                 Assert.Equal($@"C:\Users\{placeholder}\AppData", a["path"]);
                 Assert.Equal(user + "x " + placeholder, ((Dictionary<string, object>)a["inner"])["word"]);
@@ -51,6 +66,8 @@ namespace VelviVo.Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
                 server.Stop();
             }
         }

@@ -29,6 +29,24 @@ namespace VelviVo.Tests
         }
 
         [Fact]
+        public void ConfigSizesSkipWhatTheConfigLacks()
+        {
+            var server = TestSupport.StartServer(("core.zip", new byte[20]));
+            var session = new DawnSession(new Flags(new string[0]), DawnController.Action.Install);
+            session.AwaitConfig();
+            var config = new DawnConfig(new Flags(new string[0]), DawnController.Action.Install);
+            server.Stop();
+            config.Teardown();
+            Assert.Equal(20, session.Config.TotalDownloadSize);
+            Assert.True(config.Initialised);
+            Assert.Equal(20, config.TotalDownloadSize);
+
+            var newer = new Config(new Dictionary<string, object> { ["gestalt_version"] = "2" });
+            Assert.Empty(newer.Downloadables);
+            Assert.Equal(1024L * 1024 * 1024, newer.RequiredDiskSpace);
+        }
+
+        [Fact]
         public void InstallPathComesFromRegistryWhenInstalledAndSupportPathSkipsNulls()
         {
             var dir = TestSupport.TempDir();

@@ -28,27 +28,30 @@ namespace Dawn.Models
         }
 
         /// <summary>
-        /// Returns the packages dictionary if set.
+        /// Returns the packages dictionary, empty if not set.
         /// </summary>
         public Dictionary<string, Package> Packages {
             get;
             private set;
-        }
+        } = new Dictionary<string, Package>();
 
         /// <summary>
-        /// Returns the redistributables dictionary if set.
+        /// Returns the redistributables dictionary, empty if not set.
         /// </summary>
         public Dictionary<string, Redistributable> Redistributables {
             get;
             private set;
-        }
+        } = new Dictionary<string, Redistributable>();
 
         /// <summary>
         /// Returns a list of Downloadables.
         /// </summary>
         public List<Downloadable> Downloadables {
             get {
-                List<Downloadable> items = new List<Downloadable>() { TeaserVideo };
+                List<Downloadable> items = new List<Downloadable>();
+                if (TeaserVideo != null) {
+                    items.Add(TeaserVideo);
+                }
                 items.AddRange(Redistributables.Values.ToList());
                 items.AddRange(Packages.Values.ToList());
                 return items;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Dawn.Win32
@@ -28,6 +29,61 @@ namespace Dawn.Win32
             var spki = new byte[pos - start];
             Array.Copy(der, start, spki, 0, spki.Length);
             return spki;
+        }
+
+        // WINTRUST_ACTION_GENERIC_VERIFY_V2: the Authenticode policy.
+        private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WintrustFileInfo
+        {
+            public uint cbStruct = (uint)Marshal.SizeOf(typeof(WintrustFileInfo));
+            public string pcwszFilePath;
+            public IntPtr hFile = IntPtr.Zero;
+            public IntPtr pgKnownSubject = IntPtr.Zero;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WintrustData
+        {
+            public uint cbStruct = (uint)Marshal.SizeOf(typeof(WintrustData));
+            public IntPtr pPolicyCallbackData = IntPtr.Zero;
+            public IntPtr pSIPClientData = IntPtr.Zero;
+            public uint dwUIChoice = 2; // WTD_UI_NONE
+            public uint fdwRevocationChecks = 0; // WTD_REVOKE_NONE
+            public uint dwUnionChoice = 1; // WTD_CHOICE_FILE
+            public IntPtr pFile;
+            public uint dwStateAction = 0; // WTD_STATEACTION_IGNORE
+            public IntPtr hWVTStateData = IntPtr.Zero;
+            public IntPtr pwszURLReference = IntPtr.Zero;
+            public uint dwProvFlags = 0;
+            public uint dwUIContext = 0;
+            public IntPtr pSignatureSettings = IntPtr.Zero;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, WintrustData data);
+
+        // True when the file's Authenticode signature over its content is valid (WinVerifyTrust).
+        public static bool VerifyFileSignature(string path)
+        {
+            var fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WintrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(new WintrustFileInfo { pcwszFilePath = path }, fileInfo, false);
+                try
+                {
+                    return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, new WintrustData { pFile = fileInfo }) == 0;
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(fileInfo, typeof(WintrustFileInfo));
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(fileInfo);
+            }
         }
 
         private static int ReadHeader(byte[] der, ref int pos)
