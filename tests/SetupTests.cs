@@ -42,7 +42,7 @@ namespace VelviVo.Tests
             using (var key = OpenUninstallKey())
             {
                 Assert.Equal(_installPath, key.GetValue("InstallLocation"));
-                Assert.Equal(exe + " /uninstall", key.GetValue("UninstallString"));
+                Assert.Equal($"\"{exe}\" /uninstall", key.GetValue("UninstallString"));
             }
             Assert.True(step.Uninstall());
             Assert.Null(OpenUninstallKey());

@@ -26,6 +26,8 @@ namespace Dawn.Preflight
         }
 
         public override string LogDescription => @"Must have enough free space to complete the installation on drive C:\.";
-        public override ErrorPanel ErrorPanel => new InsufficientDiskSpaceErrorContent(Shlwapi.FormatByteSize(_config.RequiredDiskSpace)).GetPanel();
+        public override ErrorPanel ErrorPanel => _config == null
+            ? new ConnectionFailureErrorContent().GetPanel()
+            : new InsufficientDiskSpaceErrorContent(Shlwapi.FormatByteSize(_config.RequiredDiskSpace)).GetPanel();
     }
 }

@@ -32,8 +32,10 @@ namespace Dawn.Preflight {
 
             // If Environment.OSVersion.Version corresponds to Windows 7 or Windows Server 2008 R2.
             if (osVersion.Major == 6 && osVersion.Minor == 1) {
-                var output = new ManagementObjectSearcher(new ObjectQuery(string.Format("SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID = \"{0}\" OR HotFixID = \"{1}\"", DirectXHotfixId, Sha2HotfixId)));
-                return output.Get().Count == 2;
+                using (var output = new ManagementObjectSearcher(new ObjectQuery(string.Format("SELECT * FROM Win32_QuickFixEngineering WHERE HotFixID = \"{0}\" OR HotFixID = \"{1}\"", DirectXHotfixId, Sha2HotfixId))))
+                using (var results = output.Get()) {
+                    return results.Count == 2;
+                }
             }
 
             return true;

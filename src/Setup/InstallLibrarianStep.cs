@@ -66,8 +66,11 @@ namespace Dawn.Setup
 
         private bool CreateOculusDirectories()
         {
-            DeleteOculusDirectories();
-            
+            if (!DeleteOculusDirectories())
+            {
+                return false;
+            }
+
             var serviceSecurityId = Constants.GetServiceSid();
             var adminSecurityIdentifier = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             var authenticatedUserSecurityIdentifier = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
@@ -223,7 +226,7 @@ namespace Dawn.Setup
         {
             using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                key.DeleteSubKeyTree(@"SOFTWARE\\Oculus VR, LLC\\Oculus");
+                key.DeleteSubKeyTree(@"SOFTWARE\\Oculus VR, LLC\\Oculus", false);
             }
 
             return true;

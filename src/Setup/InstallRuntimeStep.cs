@@ -37,10 +37,12 @@ namespace Dawn.Setup
 
             try
             {
-                var service = new ServiceController { ServiceName = "SELDEREXService" };
-                service.Start();
-                service.WaitForStatus(ServiceControllerStatus.Running);
-                Lumberjack.Log(Lumberjack.Severity.Debug, $"Done.  Runtime state: {service.Status}.");
+                using (var service = new ServiceController { ServiceName = "SELDEREXService" })
+                {
+                    service.Start();
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    Lumberjack.Log(Lumberjack.Severity.Debug, $"Done.  Runtime state: {service.Status}.");
+                }
             }
             catch (Exception e)
             {
@@ -57,16 +59,18 @@ namespace Dawn.Setup
 
             try
             {
-                var service = new ServiceController { ServiceName = "SELDEREXService" };
-                if (service.Status == ServiceControllerStatus.Stopped || service.Status == ServiceControllerStatus.StopPending)
+                using (var service = new ServiceController { ServiceName = "SELDEREXService" })
                 {
-                    Lumberjack.Log(Lumberjack.Severity.Debug, $"Runtime is already {service.Status}.");
-                    return true;
-                }
+                    if (service.Status == ServiceControllerStatus.Stopped || service.Status == ServiceControllerStatus.StopPending)
+                    {
+                        Lumberjack.Log(Lumberjack.Severity.Debug, $"Runtime is already {service.Status}.");
+                        return true;
+                    }
 
-                service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped);
-                Lumberjack.Log(Lumberjack.Severity.Debug, $"Done.  Runtime state: {service.Status}.");
+                    service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped);
+                    Lumberjack.Log(Lumberjack.Severity.Debug, $"Done.  Runtime state: {service.Status}.");
+                }
             }
             catch (Exception e)
             {

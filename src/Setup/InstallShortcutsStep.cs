@@ -101,7 +101,10 @@ namespace Dawn.Setup
                 var wsh = new WshShell();
                 IWshShortcut sc = wsh.CreateShortcut(ShortcutLocation);
                 sc.TargetPath = TargetPath;
-                sc.WorkingDirectory = Path.GetDirectoryName(TargetPath);
+                if (new Uri(TargetPath).IsFile)
+                {
+                    sc.WorkingDirectory = Path.GetDirectoryName(TargetPath);
+                }
                 sc.Arguments = TargetArguments;
                 sc.IconLocation = IconLocation;
                 sc.Save();
