@@ -83,7 +83,7 @@ namespace Dawn.Gooey
             style.Setters.Add(new Setter(TextElement.FontFamilyProperty, Daybreak.Gooey.Assets.OculusSansFontFamily));
             style.Setters.Add(new Setter(TextElement.FontSizeProperty, 30.0));
             style.Setters.Add(new Setter(Block.TextAlignmentProperty, TextAlignment.Left));
-            style.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 12)));
+            style.Setters.Add(new Setter(Block.MarginProperty, new Thickness(0, 0, 0, 12)));
             return style;
         }
 

@@ -13,7 +13,7 @@ namespace Dawn.Gooey {
       Red1    = 0xd74e4e.ToColour(),
       Orange1 = 0xd87501.ToColour(),
       Yellow1 = 0xefca00.ToColour(),
-      Black0  = 0x000fff.ToColour(),
+      Black0  = 0xffffff.ToColour(),
       Black1  = 0xf0f0f0.ToColour(),
       Black2  = 0xd2d2d2.ToColour(),
       Black4  = 0xa4a5a6.ToColour(),

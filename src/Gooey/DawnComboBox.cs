@@ -157,7 +157,7 @@ namespace Dawn.Gooey
 
         /// <summary>
         /// Each mouse-up builds a new popup anchored to the text; with StaysOpen false, it closes
-        /// when the user clicks outside it.
+        /// when the user clicks outside it, and it is removed once closed.
         /// </summary>
         protected override void OnMouseUp(MouseButtonEventArgs e)
         {
@@ -192,6 +192,7 @@ namespace Dawn.Gooey
                 Content = list,
             };
 
+            popup.Closed += (s, a) => Children.Remove(popup);
             Children.Add(popup);
             popup.IsOpen = true;
         }

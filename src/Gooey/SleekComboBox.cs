@@ -171,6 +171,7 @@ namespace Dawn.Gooey {
         Content = list,
       };
       popup.Child = scroll;
+      popup.Closed += (s, a) => Children.Remove(popup);
       Children.Add(popup);
       popup.IsOpen = true;
     }

@@ -96,6 +96,9 @@ namespace Dawn.Gooey {
 
     public bool Enabled { get; set; }
 
+    // A click is a left press and release, both over the button.
+    private bool _pressed;
+
     public event EventHandler Click;
 
     public SleekImageButton(string assetBase) {
@@ -118,15 +121,21 @@ namespace Dawn.Gooey {
 
     protected override void OnMouseLeave(MouseEventArgs e) {
       base.OnMouseLeave(e);
+      _pressed = false;
       if (Enabled) {
         _image.Source = _defaultImage;
       }
     }
 
+    protected override void OnPreviewMouseDown(MouseButtonEventArgs e) {
+      _pressed = e.ChangedButton == MouseButton.Left;
+    }
+
     protected override void OnPreviewMouseUp(MouseButtonEventArgs e) {
-      if (Enabled) {
+      if (Enabled && _pressed && e.ChangedButton == MouseButton.Left) {
         OnClick();
       }
+      _pressed = false;
     }
 
     protected override Size MeasureOverride(Size availableSize) {
