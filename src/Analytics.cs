@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices.AccountManagement;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
@@ -85,7 +86,7 @@ namespace Dawn
         {
             // Both sides are converted to UTC before subtracting, so the interval counts real
             // elapsed time.
-            return (minuend.ToUniversalTime() - subtrahend.ToUniversalTime()).TotalSeconds.ToString();
+            return (minuend.ToUniversalTime() - subtrahend.ToUniversalTime()).TotalSeconds.ToString(CultureInfo.InvariantCulture);
         }
 
         // Note: For this to be sane, you need both things to be UTC or have the same timezone.
@@ -388,7 +389,7 @@ namespace Dawn
         public static void LogWaterfallStep(string step, string progressionType)
         {
             // Try to calculate an active duration (ie. how long did they spend on this step)
-            string activeDuration = DateTime.Now.MinusInMilliseconds(_lastEventTime).ToString();
+            string activeDuration = DateTime.Now.MinusInMilliseconds(_lastEventTime).ToString(CultureInfo.InvariantCulture);
             _lastEventTime = DateTime.Now;
 
             LogEvent("oculus_waterfall", () => BuildWaterfallStepExtra(step, progressionType, activeDuration));

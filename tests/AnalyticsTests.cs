@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -27,10 +28,12 @@ namespace VelviVo.Tests
             TestSupport.EnsureWindowsVersionKeys();
             var user = Environment.UserName;
             var placeholder = user.Length > 3 ? "<UserName>" : user;
-            // Event times are Unix times whatever the local time zone.
+            // Event times are Unix times whatever the local time zone and culture.
             var zone = Environment.GetEnvironmentVariable("TZ");
             Environment.SetEnvironmentVariable("TZ", "America/New_York");
             TimeZoneInfo.ClearCachedData();
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fr-FR");
             try
             {
                 // A download whose transfer never started still makes a packet that parses.
@@ -54,7 +57,7 @@ namespace VelviVo.Tests
                 lock (server.AnalyticsPosts)
                     posts = server.AnalyticsPosts.ToList();
                 var first = Events(posts[0]);
-                var time = double.Parse((string)((Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(posts[0])["message"])["time"]);
+                var time = double.Parse((string)((Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(posts[0])["message"])["time"], CultureInfo.InvariantCulture);
                 Assert.InRange(time - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), -60, 60);
                 var download = first.Select(e => (Dictionary<string, object>)e["extra"]).Single(e => e.ContainsKey("url") && $"{e["url"]}".Contains("never-started"));
                 Assert.Equal(0, Convert.ToDouble(download["transfer_rate_avg"]));
@@ -68,6 +71,7 @@ namespace VelviVo.Tests
             {
                 Environment.SetEnvironmentVariable("TZ", zone);
                 TimeZoneInfo.ClearCachedData();
+                CultureInfo.DefaultThreadCurrentCulture = culture;
                 server.Stop();
             }
         }
