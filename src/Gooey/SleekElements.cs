@@ -128,6 +128,7 @@ namespace Dawn.Gooey {
     }
 
     protected override void OnPreviewMouseDown(MouseButtonEventArgs e) {
+      base.OnPreviewMouseDown(e);
       _pressed = e.ChangedButton == MouseButton.Left;
     }
 
@@ -174,6 +175,9 @@ namespace Dawn.Gooey {
     // Keeps the size last measured, so changing text (e.g. a countdown) doesn't resize the button.
     public bool LockMeasurement { get; set; }
 
+    // A click is a left press and release, both over the button.
+    private bool _pressed;
+
     public event EventHandler Click;
 
     public SleekTextButton() {
@@ -193,9 +197,22 @@ namespace Dawn.Gooey {
       IsFilled = true;
     }
 
+    protected override void OnMouseLeave(MouseEventArgs e) {
+      base.OnMouseLeave(e);
+      _pressed = false;
+    }
+
+    protected override void OnPreviewMouseDown(MouseButtonEventArgs e) {
+      base.OnPreviewMouseDown(e);
+      _pressed = e.ChangedButton == MouseButton.Left;
+    }
+
     protected override void OnPreviewMouseUp(MouseButtonEventArgs e) {
       base.OnPreviewMouseUp(e);
-      Click?.Invoke(this, EventArgs.Empty);
+      if (_pressed && e.ChangedButton == MouseButton.Left) {
+        Click?.Invoke(this, EventArgs.Empty);
+      }
+      _pressed = false;
     }
 
     protected override Size MeasureOverride(Size availableSize) {
