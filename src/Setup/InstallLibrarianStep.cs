@@ -301,9 +301,10 @@ namespace Dawn.Setup
 
                         entry.ExtractToFile(appManifestDst);
                     }
-                    else
+                    else if (entry.Name.Length > 0) // Folders come with the files in them.
                     {
                         var dst = Path.Combine(srcDir, entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(dst));
                         entry.ExtractToFile(dst);
                     }
                 }
