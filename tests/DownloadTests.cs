@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Dawn;
-using Dawn.Models;
 using Dawn.Setup;
 using VelviVo.Server;
 using Xunit;
@@ -87,38 +83,18 @@ namespace VelviVo.Tests
         [Fact]
         public void AnswersWithoutALengthAreNotTakenAsComplete()
         {
-            // Each try gets part of the file with no Content-Length, then the connection closes.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                        using (var client = listener.AcceptTcpClient())
-                        using (var stream = client.GetStream())
-                        {
-                            for (var head = ""; !head.EndsWith("\r\n\r\n"); head += (char)stream.ReadByte()) { }
-                            var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n").Concat(Package.Take(100)).ToArray();
-                            stream.Write(answer, 0, answer.Length);
-                        }
-                }
-                catch (Exception) { } // Stop() ends AcceptTcpClient.
-            }) { IsBackground = true }.Start();
-            var session = new DawnSession(new Flags(new string[0]), DawnController.Action.Install);
-            var video = new Video(new Dictionary<string, object>
-            {
-                ["uri"] = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/teaser.wmv", ["size"] = Package.Length.ToString(), ["duration_ms"] = "1"
-            });
+            var server = TestSupport.StartServer(("teaser.wmv", Video));
+            var session = Session();
             try
             {
-                session.InitialiseDownloadCache();
-                Assert.False(new FileDownloader().DownloadFile(session, video, CancellationToken.None));
+                server.OmitLength = true;
+                server.CutAfter = 100000;
+                Assert.False(new Downloader(session).Download(CancellationToken.None));
             }
             finally
             {
-                listener.Stop();
                 session.Teardown(true);
+                server.Stop();
             }
         }
 

@@ -37,6 +37,8 @@ namespace VelviVo.Server
         public List<string> Requests { get; } = new List<string>();
         /// <summary>When set, the next file response stops after this many bytes and drops the connection.</summary>
         public long? CutAfter { get; set; }
+        /// <summary>When set, file responses carry no Content-Length: the body ends when the connection closes.</summary>
+        public bool OmitLength { get; set; }
 
         /// <summary>Port 0 picks a free port.</summary>
         public InstallerServer(string filesDir, int port)
@@ -123,15 +125,17 @@ namespace VelviVo.Server
 
         /// <summary>
         /// Writes the status line, headers and the first `count` bytes of the body (all of it when null); a null body sends
-        /// the status line alone, as 100 Continue wants.
+        /// the status line alone, as 100 Continue wants; sendLength false leaves out the Content-Length header.
         /// </summary>
         private static void Send(Stream stream, string status, string contentType, byte[] body, string contentRange,
-            int offset = 0, long? length = null, long? count = null)
+            int offset = 0, long? length = null, long? count = null, bool sendLength = true)
         {
             var head = $"HTTP/1.1 {status}\r\n";
             if (body != null)
             {
-                head += $"Content-Length: {length ?? body.Length}\r\nConnection: close\r\n";
+                if (sendLength)
+                    head += $"Content-Length: {length ?? body.Length}\r\n";
+                head += "Connection: close\r\n";
                 if (contentType != null)
                     head += $"Content-Type: {contentType}\r\n";
                 if (contentRange != null)
@@ -171,7 +175,7 @@ namespace VelviVo.Server
             var cut = CutAfter;
             CutAfter = null;
             Send(stream, status, "application/octet-stream", data, contentRange, (int)start, end - start + 1,
-                cut.HasValue && cut < end - start + 1 ? cut : null);
+                cut.HasValue && cut < end - start + 1 ? cut : null, !OmitLength);
         }
 
         /// <summary>
