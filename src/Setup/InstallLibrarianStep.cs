@@ -179,7 +179,7 @@ namespace Dawn.Setup
         {
             using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                using (var oculusKey = key.CreateSubKey(@"SOFTWARE\\Oculus VR, LLC\\Oculus"))
+                using (var oculusKey = key.CreateSubKey(@"SOFTWARE\Oculus VR, LLC\Oculus"))
                 {
                     if (oculusKey == null)
                     {
@@ -191,7 +191,7 @@ namespace Dawn.Setup
                     oculusKey.SetValue("Active", 0x0001, RegistryValueKind.DWord);
                 }
 
-                using (var configKey = key.CreateSubKey(@"SOFTWARE\\Oculus VR, LLC\\Oculus\\Config"))
+                using (var configKey = key.CreateSubKey(@"SOFTWARE\Oculus VR, LLC\Oculus\Config"))
                 {
                     if (configKey == null)
                     {
@@ -226,7 +226,7 @@ namespace Dawn.Setup
         {
             using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                key.DeleteSubKeyTree(@"SOFTWARE\\Oculus VR, LLC\\Oculus", false);
+                key.DeleteSubKeyTree(@"SOFTWARE\Oculus VR, LLC\Oculus", false);
             }
 
             return true;

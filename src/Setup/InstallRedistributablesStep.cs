@@ -34,7 +34,7 @@ namespace Dawn.Setup
 
             var redistIds = string.Join(",", _session.Config.Redistributables.Values.Select(redist => redist.Id));
             using (var basekey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-            using (var configKey = basekey.CreateSubKey(@"SOFTWARE\\Oculus VR, LLC\\Oculus\\Config"))
+            using (var configKey = basekey.CreateSubKey(@"SOFTWARE\Oculus VR, LLC\Oculus\Config"))
             {
                 if (configKey == null)
                 {

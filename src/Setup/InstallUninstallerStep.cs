@@ -67,7 +67,7 @@ namespace Dawn.Setup
         private bool CreateUninstallRegistryKey(string uninstallPath)
         {
             using (var basekey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var oculusKey = basekey.CreateSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Oculus"))
+            using (var oculusKey = basekey.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Oculus"))
             {
                 if (oculusKey == null)
                 {
@@ -90,7 +90,7 @@ namespace Dawn.Setup
         {
             using (var basekey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                basekey.DeleteSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Oculus", false);
+                basekey.DeleteSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Oculus", false);
             }
             return true;
         }
