@@ -280,28 +280,28 @@ namespace Dawn
         {
             // The queue is copied and cleared under the lock, and the upload runs after the lock
             // is released, so events logged during an upload go to the next tick.
-            List<Dictionary<string, object>> redactedLogs = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> events = new List<Dictionary<string, object>>();
             // ExtraFunc runs while the lock is held, so callers of LogEvent block while extras are
             // being built.
             lock (_queueLock)
             {
                 foreach (QueuedLog log in _queuedLogs)
                 {
-                    Dictionary<string, object> redactedLog = new Dictionary<string, object>
+                    Dictionary<string, object> eventData = new Dictionary<string, object>
                     {
                         ["name"] = log.Name,
                         ["time"] = log.Time,
                         ["extra"] = log.ExtraFunc() // The function may take some time.
                     };
-                    redactedLogs.Add(redactedLog);
+                    events.Add(eventData);
                 }
                 _queuedLogs.Clear();
             }
 
             // An empty tick sends nothing and does not advance _seq.
-            if (redactedLogs.Count > 0)
+            if (events.Count > 0)
             {
-                UploadAnalyticsPacket(CreateAnalyticsPacket(redactedLogs));
+                UploadAnalyticsPacket(CreateAnalyticsPacket(events));
             }
         }
 

@@ -51,8 +51,8 @@ namespace Dawn
 			{
 				using (var sha1 = SHA1.Create())
 				{
-					var publicKeyHash = Wincrypt.ExportAsn1PublicKey(cert);
-					var publicKeyHashBase64 = Convert.ToBase64String(sha1.ComputeHash(publicKeyHash));
+					var publicKey = Wincrypt.ExportAsn1PublicKey(cert);
+					var publicKeyHashBase64 = Convert.ToBase64String(sha1.ComputeHash(publicKey));
 
 					return String.Format("sha1/{0}", publicKeyHashBase64);
 				}

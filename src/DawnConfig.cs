@@ -99,10 +99,10 @@ namespace Dawn {
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
                 AccessControlType.Allow);
 
-            var directoryInfo = new DirectorySecurity(path, AccessControlSections.All);
-            directoryInfo.AddAccessRule(accessControl);
+            var directorySecurity = new DirectorySecurity(path, AccessControlSections.All);
+            directorySecurity.AddAccessRule(accessControl);
 
-            Directory.SetAccessControl(path, directoryInfo);
+            Directory.SetAccessControl(path, directorySecurity);
         }
 
         /// <summary>
@@ -140,8 +140,8 @@ namespace Dawn {
             if (_json.ContainsKey("applications") && _json["applications"] != null) {
                 try {
                     Packages = new Dictionary<string, Package>();
-                    foreach (var object_json in _json["applications"]) {
-                        var json = (Dictionary<string, object>) object_json;
+                    foreach (var packageJson in _json["applications"]) {
+                        var json = (Dictionary<string, object>) packageJson;
                         var package = new Package(json);
                         Packages[package.CanonicalName] = package;
                     }

@@ -355,7 +355,7 @@ namespace Dawn
         /// <summary>
         /// Begin the setup sequence for a repair/upgrade.
         /// </summary>
-        public async void StartUpgrade(bool abandonShip)
+        public async void StartUpgrade(bool isUpgrade)
         {
             try
             {
@@ -364,7 +364,7 @@ namespace Dawn
 
                 // Display the update or repair confirmation page.
                 ContentPanel confirmPanel;
-                if (abandonShip)
+                if (isUpgrade)
                 {
                     UpdateConfirmContentPanel updateConfirmPanel = new UpdateConfirmContentPanel();
                     updateConfirmPanel.Cancel += (s, a) => CloseWindow();

@@ -40,15 +40,15 @@ namespace Dawn
 			return value != null && type.IsInstanceOfType(value);
 		}
 
-		public static string EnsureSuffix(this string strand, string suffix)
+		public static string EnsureSuffix(this string text, string suffix)
 		{
-			if (!strand.EndsWith(suffix))
+			if (!text.EndsWith(suffix))
 			{
-				return strand + suffix;
+				return text + suffix;
 			}
 			else
 			{
-				return strand;
+				return text;
 			}
 		}
 
@@ -85,33 +85,33 @@ namespace Dawn
 			}
 
 			var descriptor = new RawSecurityDescriptor(objectSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
-			var dfAccessRules = new List<CommonAce>();
-			var deAccessRules = new List<CommonAce>();
-			var daAccessRules = new List<CommonAce>();
-			var oAccessRules = new List<CommonAce>();
-			var aoAccessRules = new List<CommonAce>();
+			var denyRules = new List<CommonAce>();
+			var denyObjectRules = new List<CommonAce>();
+			var allowRules = new List<CommonAce>();
+			var inheritedRules = new List<CommonAce>();
+			var allowObjectRules = new List<CommonAce>();
 
 			foreach (CommonAce rule in descriptor.DiscretionaryAcl)
 			{
 				if ((rule.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
 				{
-					oAccessRules.Add(rule);
+					inheritedRules.Add(rule);
 					continue;
 				}
 
 				switch (rule.AceType)
 				{
 					case AceType.AccessAllowed:
-						daAccessRules.Add(rule);
+						allowRules.Add(rule);
 						break;
 					case AceType.AccessDenied:
-						dfAccessRules.Add(rule);
+						denyRules.Add(rule);
 						break;
 					case AceType.AccessAllowedObject:
-						aoAccessRules.Add(rule);
+						allowObjectRules.Add(rule);
 						break;
 					case AceType.AccessDeniedObject:
-						deAccessRules.Add(rule);
+						denyObjectRules.Add(rule);
 						break;
 				}
 			}
@@ -119,11 +119,11 @@ namespace Dawn
 			var aceIndex = 0;
 			var newDacl = new RawAcl(descriptor.DiscretionaryAcl.Revision, descriptor.DiscretionaryAcl.Count);
 
-			dfAccessRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-			deAccessRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-			daAccessRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-			aoAccessRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-			oAccessRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+			denyRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+			denyObjectRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+			allowRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+			allowObjectRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+			inheritedRules.ForEach(x => newDacl.InsertAce(aceIndex++, x));
 
 			if (aceIndex != descriptor.DiscretionaryAcl.Count)
 			{

@@ -33,15 +33,15 @@ namespace Dawn.Gooey
         public static void ExtractAsset(string destinationDir, string assetName)
         {
             Lumberjack.Log(Lumberjack.Severity.Debug,$"Extracting asset '{assetName}'.");
-            var iconFile = Path.Combine(destinationDir, assetName);
+            var assetFile = Path.Combine(destinationDir, assetName);
 
             // The file is created, overwriting any existing one, before the resource is looked up,
             // so a missing resource leaves an empty file behind.
-            using (Stream outputIcon = new FileStream(iconFile, FileMode.Create))
-            using (var embeddedIcon = Assembly.GetExecutingAssembly().GetManifestResourceStream("Dawn.Assets." + assetName))
+            using (Stream output = new FileStream(assetFile, FileMode.Create))
+            using (var embeddedAsset = Assembly.GetExecutingAssembly().GetManifestResourceStream("Dawn.Assets." + assetName))
             {
-                if (embeddedIcon != null)
-                    embeddedIcon.CopyTo(outputIcon);
+                if (embeddedAsset != null)
+                    embeddedAsset.CopyTo(output);
             }
         }
 

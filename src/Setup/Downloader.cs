@@ -13,7 +13,7 @@ namespace Dawn.Setup
     {
         public event EventHandler<DownloaderProgressChangedEventArgs> DownloadProgressChanged;
         public event EventHandler<DownloaderFileCompletedEventArgs> DownloadFileCompleted;
-        public event EventHandler<ArchiveProgressEventArgs> UncompressProgess;
+        public event EventHandler<ArchiveProgressEventArgs> UncompressProgress;
 
         private readonly DawnSession _session;
         private long _downloadedBytes;
@@ -87,7 +87,7 @@ namespace Dawn.Setup
         private bool ExtractOfflineInstallData()
         {
             var downloadables = Enumerable.ToList<Downloadable>(_session.Config.Downloadables);
-            UncompressProgess += (sender, args) =>
+            UncompressProgress += (sender, args) =>
             {
                 if (args.ProgressType == ArchiveProgressType.FinishFile)
                 {
@@ -104,7 +104,7 @@ namespace Dawn.Setup
                 }
             };
 
-            if (!_session.ExtractDataCab(UncompressProgess))
+            if (!_session.ExtractDataCab(UncompressProgress))
             {
                 return false;
             }

@@ -36,9 +36,9 @@ namespace Dawn.Setup
                 var signaturePath = _session.GetDownloadLocation(pkg) + ".sig";
                 File.WriteAllText(signaturePath, pkg.Signature);
 
-                var package = "install-package \"" + _session.GetDownloadLocation(pkg) + "\" \"" + signaturePath + "\"";
+                var arguments = "install-package \"" + _session.GetDownloadLocation(pkg) + "\" \"" + signaturePath + "\"";
                 
-                var exitCode = Mixins.ExecuteProcessMixinRet(librarianPath, package);
+                var exitCode = Mixins.ExecuteProcessMixinRet(librarianPath, arguments);
 
                 Lumberjack.Log((exitCode == 0) ? Lumberjack.Severity.Debug : Lumberjack.Severity.Error, $"Librarian exited code {exitCode}");
                 if (exitCode != 0)

@@ -24,8 +24,8 @@ namespace Dawn.Win32
                 Version version = new Version(GetRegValue("CurrentVersion"));
                 try
                 {
-                    int OSBuild = Convert.ToInt32(GetRegValue("CurrentBuildNumber"));
-                    version = new Version(version.Major, version.Minor, OSBuild);
+                    int osBuild = Convert.ToInt32(GetRegValue("CurrentBuildNumber"));
+                    version = new Version(version.Major, version.Minor, osBuild);
                 }
                 catch (Exception e)
                 {
