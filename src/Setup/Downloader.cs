@@ -65,11 +65,7 @@ namespace Dawn.Setup
                         return false;
                     }
 
-                    if (downloadable is Video || Security.ValidateSignature(_session.GetDownloadLocation(downloadable), downloadable.Signature))
-                    {
-                        // Do nothing
-                    }
-                    else
+                    if (!(downloadable is Video) && !Security.ValidateSignature(_session.GetDownloadLocation(downloadable), downloadable.Signature))
                     {
                         Lumberjack.Log(Lumberjack.Severity.Error, $"Error validating file '{downloadable.CanonicalName}'");
                         return false;
@@ -86,7 +82,7 @@ namespace Dawn.Setup
 
         private bool ExtractOfflineInstallData()
         {
-            var downloadables = Enumerable.ToList<Downloadable>(_session.Config.Downloadables);
+            var downloadables = _session.Config.Downloadables.ToList();
             UncompressProgress += (sender, args) =>
             {
                 if (args.ProgressType == ArchiveProgressType.FinishFile)
@@ -137,7 +133,7 @@ namespace Dawn.Setup
         }
         public class DownloaderFileCompletedEventArgs : EventArgs
         {
-            public global::Dawn.Models.Downloadable File { get; set; }
+            public Downloadable File { get; set; }
 
             public DownloaderFileCompletedEventArgs(Downloadable file)
             {
