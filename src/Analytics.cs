@@ -18,7 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Daybreak.Core;
-using Dawn;
 using Dawn.Gooey;
 using Dawn.Models;
 using Dawn.Win32;
@@ -134,9 +133,9 @@ namespace Dawn
 
             // The substitutions are complete before the loop can Tick and read them.
             // We've got to run this asynchronously because of some horrendous busyloop that needs to terminate.
-            _initTask = Task.Run(new Action(InitialiseAsync), _cancelToken);
+            _initTask = Task.Run(InitialiseAsync, _cancelToken);
             // The loop runs for the whole session and blocks on _initTask before its first Tick.
-            _loopTask = Task.Run(new Action(Loop));
+            _loopTask = Task.Run(Loop);
         }
 
         // Apart, so that where the AccountManagement assembly is missing (Mono) the catch above gets the error.

@@ -21,7 +21,7 @@ namespace Dawn {
         public DawnController.Action Action { get; set; }
 
         public long RequiredDiskSpace {
-            get { return TotalInstallSize + TotalDownloadSize + 1 * 1024 * 1024 * 1024; }
+            get { return TotalInstallSize + TotalDownloadSize + 1024 * 1024 * 1024; }
         }
 
         public long TotalDownloadSize {
@@ -126,7 +126,7 @@ namespace Dawn {
                 }
             }
 
-            if (_json["gestalt_version"] != null && _json["gestalt_version"] is string) {
+            if (_json["gestalt_version"] is string) {
                 try {
                     Gestalt = int.Parse(_json["gestalt_version"]);
                 }

@@ -81,7 +81,7 @@ namespace Dawn
             Lumberjack.Initialise(Logging.CreateLogFile);
             Lumberjack.WroteMessage += (s, a) =>
             {
-                if ((int)a.Severity >= 0)
+                if (a.Severity >= Lumberjack.Severity.Debug)
                     Analytics.LogMessage(a.Message, a.Severity);
             };
 

@@ -25,7 +25,7 @@ namespace Dawn
 		}
 
 		/// <summary>
-		/// Returns true of the dictionary contains a key of the specified type and name.
+		/// Returns true if the dictionary contains a key of the specified type and name.
 		/// </summary>
 		/// <param name="dictionary">The dictionary.</param>
 		/// <param name="key">The key to check.</param>

@@ -128,7 +128,7 @@ namespace Dawn
 					request.UserAgent = Constants.UserAgent;
 
 					ThreadPool.RegisterWaitForSingleObject(
-						request.BeginGetResponse(new AsyncCallback(HTTPResponseCallback), attemptState).AsyncWaitHandle,
+						request.BeginGetResponse(HTTPResponseCallback, attemptState).AsyncWaitHandle,
 						TimeoutCallback, attemptState, DownloadTimeout, true);
 
 					attemptState.AllDone.WaitOne();
@@ -196,7 +196,7 @@ namespace Dawn
 				var stream = response.GetResponseStream();
 				attemptState.ResponseStream = stream;
 				ThreadPool.RegisterWaitForSingleObject(
-					stream.BeginRead(attemptState.BufferRead, 0, AttemptState.BufferSize, new AsyncCallback(HTTPStreamReadCallback), attemptState).AsyncWaitHandle,
+					stream.BeginRead(attemptState.BufferRead, 0, AttemptState.BufferSize, HTTPStreamReadCallback, attemptState).AsyncWaitHandle,
 					TimeoutCallback, attemptState, DownloadTimeout, true);
 			}
 			catch (Exception e)
@@ -242,7 +242,7 @@ namespace Dawn
 					attemptState.State.OutFile.Write(attemptState.BufferRead, 0, bytesRead);
 
 					ThreadPool.RegisterWaitForSingleObject(
-						responseStream.BeginRead(attemptState.BufferRead, 0, AttemptState.BufferSize, new AsyncCallback(HTTPStreamReadCallback), attemptState).AsyncWaitHandle,
+						responseStream.BeginRead(attemptState.BufferRead, 0, AttemptState.BufferSize, HTTPStreamReadCallback, attemptState).AsyncWaitHandle,
 						TimeoutCallback, attemptState, DownloadTimeout, true);
 				}
 				else

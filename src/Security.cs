@@ -24,7 +24,7 @@ namespace Dawn
             }
             catch (Exception e)
             {
-                Lumberjack.Log(Lumberjack.Severity.Debug, String.Format("{0}", e));
+                Lumberjack.Log(Lumberjack.Severity.Debug, e.ToString());
                 return false;
             }
         }

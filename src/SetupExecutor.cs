@@ -12,7 +12,7 @@ namespace Dawn
 
 		public static Task<TResult> Run<TResult>(Func<TResult> function, CancellationToken token)
 		{
-			var task = Task.Run<TResult>(function, token);
+			var task = Task.Run(function, token);
 			SetupTasks.Add(task);
 
 			return task;

@@ -185,8 +185,7 @@ namespace Dawn.Gooey
         {
             var typeFace = tb.FontFamily.GetTypefaces().First();
             var formattedText = new FormattedText(tb.Text, System.Globalization.CultureInfo.CurrentCulture, FrameworkElement.GetFlowDirection(tb), typeFace, tb.FontSize, tb.Foreground);
-            var leading = formattedText.Baseline - typeFace.CapsHeight * tb.FontSize;
-            return leading;
+            return formattedText.Baseline - typeFace.CapsHeight * tb.FontSize;
         }
     }
 }

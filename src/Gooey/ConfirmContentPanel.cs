@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Dawn.Gooey;
 using Dawn.Win32;
 
 namespace Dawn.Gooey {

@@ -5,10 +5,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Daybreak.Gooey;
-using Dawn;
 using Dawn.Win32;
 using ChoiceCases = Dawn.Gooey.AlreadyInstalledContentPanel.AlreadyInstalledChoices;
-using OrphanStrings = Dawn.Gooey.OrphanStrings;
 using static Dawn.Gooey.AnalyticsConstants;
 
 namespace Dawn.Gooey

@@ -47,12 +47,12 @@ namespace Dawn.Gooey
 
         public event EventHandler SelectionChanged;
 
-        private System.Windows.Media.Brush ForegroundColour => Brushes.White;
+        private Brush ForegroundColour => Brushes.White;
         /// <summary>
         /// A new brush is built on each read; the text and chevron switch to it while the pointer
         /// is over the control.
         /// </summary>
-        private System.Windows.Media.Brush HoverColour => new SolidColorBrush(Colours.Black2);
+        private Brush HoverColour => new SolidColorBrush(Colours.Black2);
 
         private const double HorizontalPadding = 9;
 
@@ -133,9 +133,9 @@ namespace Dawn.Gooey
                 Fill = ForegroundColour,
                 Points = new PointCollection
                 {
-                    new System.Windows.Point(0, 0),
-                    new System.Windows.Point(10, 0),
-                    new System.Windows.Point(5, 5)
+                    new Point(0, 0),
+                    new Point(10, 0),
+                    new Point(5, 5)
                 }
             };
             Children.Add(_chevron);
@@ -201,7 +201,7 @@ namespace Dawn.Gooey
         /// Width is the three children plus two 9-unit gaps, e.g. a 16-wide image, 50-wide text and
         /// 10-wide chevron give 16 + 9 + 50 + 9 + 10 = 94. Height is the tallest child.
         /// </summary>
-        protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
+        protected override Size MeasureOverride(Size availableSize)
         {
             _decoration.Measure(availableSize);
             _text.Measure(availableSize);
@@ -209,14 +209,14 @@ namespace Dawn.Gooey
 
             var height = Math.Max(Math.Max(_decoration.DesiredSize.Height, _text.DesiredSize.Height), _chevron.DesiredSize.Height);
             var width = _decoration.DesiredSize.Width + HorizontalPadding + _text.DesiredSize.Width + HorizontalPadding + _chevron.DesiredSize.Width;
-            return new System.Windows.Size(width, height);
+            return new Size(width, height);
         }
 
         /// <summary>
         /// Each child is centred vertically and rounded to a whole unit; for a height of 20, the
         /// 5-tall chevron sits at y = round(7.5) = 8.
         /// </summary>
-        protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
+        protected override Size ArrangeOverride(Size finalSize)
         {
             var decorationPosition = new Point(0, Math.Round((finalSize.Height - _decoration.DesiredSize.Height) / 2.0));
             _decoration.Arrange(new Rect(decorationPosition, _decoration.DesiredSize));
@@ -284,15 +284,15 @@ namespace Dawn.Gooey
                 e.Handled = true;
             }
 
-            protected override System.Windows.Size MeasureOverride(System.Windows.Size availableSize)
+            protected override Size MeasureOverride(Size availableSize)
             {
                 _textBlock.Measure(availableSize);
                 // Desired size is the text block's, rounded up to whole units, e.g. 47.3 by 15.9
                 // becomes 48 by 16.
-                return new System.Windows.Size(Math.Ceiling(_textBlock.DesiredSize.Width), Math.Ceiling(_textBlock.DesiredSize.Height));
+                return new Size(Math.Ceiling(_textBlock.DesiredSize.Width), Math.Ceiling(_textBlock.DesiredSize.Height));
             }
 
-            protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
+            protected override Size ArrangeOverride(Size finalSize)
             {
                 _textBlock.Arrange(new Rect(finalSize));
                 return finalSize;

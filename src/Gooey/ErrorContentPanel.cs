@@ -1,7 +1,10 @@
 using Dawn.Win32;
 using System;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
 
 namespace Dawn.Gooey
 {
@@ -95,7 +98,7 @@ namespace Dawn.Gooey
     {
         public BadOsVersionErrorContentPanel() : base(
             "Update Required",
-            $"VelviVo requires a 64-bit version of either Windows 7 SP1, Windows 8.1, or Windows 10. " +
+            "VelviVo requires a 64-bit version of either Windows 7 SP1, Windows 8.1, or Windows 10. " +
             "To continue, please update Windows.",
             new Uri[0])
         {
@@ -106,7 +109,7 @@ namespace Dawn.Gooey
     {
         public InstallFailedErrorContentPanel() : base(
             "Restart Computer",
-            $"Sorry, we encountered an error during installation. Please restart your computer and try running " +
+            "Sorry, we encountered an error during installation. Please restart your computer and try running " +
             "VelviVo again. If you still experience issues, " +
             "contact [Oculus Support](0).",
             new Uri("https://support.vendor.example"))
@@ -130,7 +133,7 @@ namespace Dawn.Gooey
     {
         public AlreadyUninstalledErrorContentPanel() : base(
             "Already Uninstalled",
-            $"VelviVo is already uninstalled. If you’re having trouble, please contact [Oculus Support](0).",
+            "VelviVo is already uninstalled. If you’re having trouble, please contact [Oculus Support](0).",
             new Uri("https://support.vendor.example"))
         {
         }
@@ -140,7 +143,7 @@ namespace Dawn.Gooey
     {
         public UnknownErrorContentPanel() : base(
             "Restart Computer",
-            $"Sorry, we encountered an error during installation. Please restart your computer and try running " +
+            "Sorry, we encountered an error during installation. Please restart your computer and try running " +
             "VelviVo again. If you still experience issues, " +
             "contact [Oculus Support](0).",
             new Uri("https://support.vendor.example"))
@@ -150,28 +153,28 @@ namespace Dawn.Gooey
 
     public class TextBlockLinkifier
     {
-        private static readonly System.Text.RegularExpressions.Regex Linkifier =
-            new System.Text.RegularExpressions.Regex(
+        private static readonly Regex Linkifier =
+            new Regex(
                 @"\[(?<urlText>[^]]+)\]\((?<urlIndex>\d+)\)",
-                System.Text.RegularExpressions.RegexOptions.Compiled);
+                RegexOptions.Compiled);
 
-        public static System.Windows.Controls.TextBlock LinkifiedTextBlock(string str, params Uri[] links)
+        public static TextBlock LinkifiedTextBlock(string str, params Uri[] links)
         {
-            var textBlock = new System.Windows.Controls.TextBlock
+            var textBlock = new TextBlock
             {
                 Style = Assets.RegularTextStyle()
             };
 
             var lastIndex = 0;
-            foreach (System.Text.RegularExpressions.Match m in Linkifier.Matches(str))
+            foreach (Match m in Linkifier.Matches(str))
             {
                 textBlock.Inlines.Add(str.Substring(lastIndex, m.Index - lastIndex));
                 var text = m.Groups["urlText"].Value;
                 var uri = links[int.Parse(m.Groups["urlIndex"].Value)];
-                var hyperLink = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run(text))
+                var hyperLink = new Hyperlink(new Run(text))
                 {
                     NavigateUri = uri,
-                    Foreground = System.Windows.Media.Brushes.White,
+                    Foreground = Brushes.White,
                     TextDecorations = null
                 };
                 

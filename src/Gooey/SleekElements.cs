@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 
 namespace Dawn.Gooey {
@@ -70,7 +71,7 @@ namespace Dawn.Gooey {
     }
 
     public SleekImage(Uri uri) {
-      var renderedImage = new System.Windows.Media.Imaging.BitmapImage(uri);
+      var renderedImage = new BitmapImage(uri);
       Size = new Size(renderedImage.PixelWidth, renderedImage.PixelHeight);
       Image = new Image {
         Source = renderedImage
@@ -91,8 +92,8 @@ namespace Dawn.Gooey {
   public class SleekImageButton : SleekElement {
     private readonly Size _size;
     private readonly Image _image;
-    private readonly System.Windows.Media.Imaging.BitmapImage _defaultImage;
-    private readonly System.Windows.Media.Imaging.BitmapImage _hoverImage;
+    private readonly BitmapImage _defaultImage;
+    private readonly BitmapImage _hoverImage;
 
     public bool Enabled { get; set; }
 
@@ -103,8 +104,8 @@ namespace Dawn.Gooey {
 
     public SleekImageButton(string assetBase) {
       Enabled = true;
-      _defaultImage = new System.Windows.Media.Imaging.BitmapImage(Assets.AssetUri(assetBase + "-default.png"));
-      _hoverImage = new System.Windows.Media.Imaging.BitmapImage(Assets.AssetUri(assetBase + "-on.png"));
+      _defaultImage = new BitmapImage(Assets.AssetUri(assetBase + "-default.png"));
+      _hoverImage = new BitmapImage(Assets.AssetUri(assetBase + "-on.png"));
       _size = new Size(_defaultImage.PixelWidth, _defaultImage.PixelHeight);
       _image = new Image {
         Source = _defaultImage

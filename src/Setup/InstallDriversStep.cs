@@ -34,7 +34,7 @@ namespace Dawn.Setup
 
         protected override bool UninstallImpl()
         {
-            return Mixins.ExecuteProcessMixin(_session.GetSupportPath("oculus-drivers", "oculus-driver.exe"), $"--mode unattended --installType uninstall");
+            return Mixins.ExecuteProcessMixin(_session.GetSupportPath("oculus-drivers", "oculus-driver.exe"), "--mode unattended --installType uninstall");
         }
     }
 }

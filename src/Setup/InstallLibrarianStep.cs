@@ -15,7 +15,7 @@ namespace Dawn.Setup
 
         public InstallLibrarianStep(DawnSession session)
         {
-            this._session = session;
+            _session = session;
         }
 
         protected override bool InstallImpl()

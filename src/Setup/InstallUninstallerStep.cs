@@ -79,7 +79,7 @@ namespace Dawn.Setup
                 oculusKey.SetValue("DisplayVersion", "<3", RegistryValueKind.String);
                 oculusKey.SetValue("InstallLocation", _session.InstallPath, RegistryValueKind.ExpandString);
                 oculusKey.SetValue("UninstallString", $"\"{uninstallPath}\" /uninstall", RegistryValueKind.ExpandString);
-                oculusKey.SetValue("DisplayIcon", $"{uninstallPath}", RegistryValueKind.ExpandString);
+                oculusKey.SetValue("DisplayIcon", uninstallPath, RegistryValueKind.ExpandString);
                 oculusKey.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 oculusKey.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
