@@ -95,11 +95,11 @@ namespace Dawn
 			Lock.EnterReadLock();
 			try
 			{
-				var additionalLookupValue = original + description;
+				var lookupKey = original + description;
 				var result = _translationCache != null
 					&& _translationCache.ContainsKey(project)
-					&& _translationCache[project].ContainsKey(additionalLookupValue)
-					? _translationCache[project][additionalLookupValue]
+					&& _translationCache[project].ContainsKey(lookupKey)
+					? _translationCache[project][lookupKey]
 					: null;
 				if (result == null)
 				{

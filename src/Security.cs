@@ -35,10 +35,10 @@ namespace Dawn
 			Lumberjack.Log(Lumberjack.Severity.Debug, String.Format("Stream-copying '{0}' to {1}'", sourceFile, destFile));
 			try
 			{
-				using (var srcStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.None, 1024*1024, FileOptions.SequentialScan))
+				const int bufferSize = 1024 * 1024;
+				using (var srcStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.None, bufferSize, FileOptions.SequentialScan))
 				using (var dstStream = new FileStream(destFile, FileMode.CreateNew, FileAccess.Write))
 				{
-					const int bufferSize = 1024 * 1024;
 					int bytesRead;
 					var buffer = new byte[bufferSize];
 

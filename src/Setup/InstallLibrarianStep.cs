@@ -248,9 +248,9 @@ namespace Dawn.Setup
                 AccessControlType.Allow
             );
 
-            var serviceAces = new WindowsServiceSecurity(service);
-            serviceAces.AddAccessRule(serviceRule);
-            serviceAces.Persist();
+            var serviceSecurity = new WindowsServiceSecurity(service);
+            serviceSecurity.AddAccessRule(serviceRule);
+            serviceSecurity.Persist();
         }
 
         private bool CreateLibraryService()
